@@ -1,0 +1,12 @@
+using recapweb.Interfaces;
+using static recapweb.Utility.DBUtility;
+
+namespace recapweb.Models.DataBase
+{
+    /// <summary>
+    /// List of hashtags in the shared list wrapper.
+    /// </summary>
+    public class HashtagList : EntityList<Hashtag>
+    {
+    }
+}

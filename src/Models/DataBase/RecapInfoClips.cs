@@ -1,0 +1,20 @@
+using recapweb.Interfaces;
+using static recapweb.Utility.DBUtility;
+
+namespace recapweb.Models.DataBase
+{
+    /// <summary>
+    /// A recap carrying its clips; the list starts empty.
+    /// </summary>
+    public class RecapInfoClips : Recap
+    {
+
+        public List<Clip> Clips { get; set; }
+
+        public RecapInfoClips() : base()
+        {
+            Clips = new List<Clip>();
+        }
+        
+    }
+}
