@@ -104,7 +104,7 @@ namespace recapweb.Controllers
 
                     Customer customer = getCustomer.Data;
 
-                    if (customer.status == (ulong)CustomerStatus.deleted)
+                    if (customer.status == (int)CustomerStatus.deleted)
                     {
                         log.InfoFormat("AuthenticationController::GetCustomerId account deleted: {0}", cpm.mail);
                         result.ss.executionStatus = false;
@@ -113,7 +113,7 @@ namespace recapweb.Controllers
                         return result;
                     }
 
-                    if (customer.status == (ulong)CustomerStatus.registered)
+                    if (customer.status == (int)CustomerStatus.registered)
                     {
                         log.InfoFormat("AuthenticationController::GetCustomerId account {0} status: {1}", cpm.mail, customer.status);
                         result.ss.executionStatus = false;
@@ -208,7 +208,7 @@ namespace recapweb.Controllers
 
                         Customer customer = getCustomer.Data;
 
-                        if (customer.status == (ulong)CustomerStatus.deleted)
+                        if (customer.status == (int)CustomerStatus.deleted)
                         {
 
                             if (customer.roleId == 5)
@@ -241,7 +241,7 @@ namespace recapweb.Controllers
                            
                         }
 
-                        if (customer.status == (ulong)CustomerStatus.registered)
+                        if (customer.status == (int)CustomerStatus.registered)
                         {
                             log.InfoFormat("AuthenticationController::DoLogin account {0} status: {1}", inData.account, customer.status);
                             result.ss.executionStatus = false;

@@ -108,7 +108,7 @@ namespace recapweb.Controllers {
             using (CollectionEngine collectionEngine = GetCollectionEngine())
             {
                 // Check if the collection belongs to the customerInfo
-                ResultCode rc = collectionEngine.IsErrorCollectionCrud(input.CustomerId, input.Id, input.RecapIds);
+                ResultCode rc = collectionEngine.IsErrorCollectionCrud(input.CustomerId, input.Id, input.RecapIds, null);
 
                 if (rc == ResultCode.V2_NoError)
                 {

@@ -823,7 +823,7 @@ namespace recapweb.Controllers
             {
                 double videoDuration = 0;
                 log.Info($"Root path -- {_hostingEnvironment.ContentRootPath} videoPath -- {videoPath}");
-                FfmpegHelper.ResizeVideoFfmpeg(_hostingEnvironment.ContentRootPath, videoPath, log, out videoDuration);
+                FfmpegHelper.ResizeVideoFfmpeg(_hostingEnvironment.ContentRootPath, videoPath, log, ref videoDuration);
                 log.Info("End Ffmpeg test success");
                 return "success";
             }

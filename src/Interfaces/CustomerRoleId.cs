@@ -18,7 +18,10 @@ namespace recapweb.Interfaces
         Official = 7,
 
         [Display(Name = "Admin")]
-        Admin = 8
+        Admin = 8,
+
+        [Display(Name = "InfluencerVisitatore")]
+        InfluencerVisitatore = 9
 
     }
 }

@@ -17,6 +17,13 @@ namespace recapweb.Interfaces
 
 
         [Display(Name = "Delete")]
-        delete = 2
+        delete = 2,
+
+        deleted = 2,
+        DeletedCustomer = 2,
+        /// <summary>
+        /// registrato, non ancora confermato
+        /// </summary>
+        registered = 0
     }
 }

@@ -131,7 +131,15 @@ namespace recapweb.Interfaces
         /// <summary>
         /// la password non deve contenere spazi
         /// </summary>
-        AccountSpaceCharacter
+        AccountSpaceCharacter,
+        /// <summary>
+        /// alias di Success
+        /// </summary>
+        OK = Success,
+        /// <summary>
+        /// alias di Success
+        /// </summary>
+        V2_NoError = Success
 
 
     }

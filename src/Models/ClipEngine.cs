@@ -21,7 +21,7 @@ using recapweb.Extensions;
 /// is the original, and copies made by CopyClip2 reuse the same clipId. Several methods depend on
 /// this, including Delete, GetClipOwner, GetClipById and GetTokenMailAddressOwnerCustomer.
 /// </summary>
-public class ClipEngine : RecapwebDBEngine
+public class ClipEngine : RecapwebDBEngine, IClipEngine
 {
     private readonly ILoggerManager log;
     private readonly IFileHelper fileHelper;
@@ -96,7 +96,7 @@ public class ClipEngine : RecapwebDBEngine
                 }
                 rdr.Close();
             }
-            if (roleId == (int)RoleId.InfluencerVisitatore)
+            if (roleId == (int)CustomerRoleId.InfluencerVisitatore)
             {
                 blocked = false;
             }
@@ -171,7 +171,7 @@ public class ClipEngine : RecapwebDBEngine
             {
                 // The id comes from the shared clip sequence. 0 means no id could be reserved, and
                 // nothing has been written yet at that point.
-                newId = utility.GetSequence((ulong)SequenceDefine.Clips);
+                newId = utility.GetSequence((ulong)SequenceId.Clip);
             }
             if (newId == 0)
             {
@@ -279,7 +279,7 @@ public class ClipEngine : RecapwebDBEngine
             {
                 // The sequence is advanced only after a successful insert, so a failed insert does
                 // not consume the id.
-                utility.UpdateSequence((ulong)SequenceDefine.Clips, newId);
+                utility.UpdateSequence((ulong)SequenceId.Clip, newId);
             }
             if (clipId < 1)
             {
@@ -1315,7 +1315,7 @@ public class ClipEngine : RecapwebDBEngine
             ulong newId = 0;
             using (UtilityEngine utility = GetUtilityEngine())
             {
-                newId = utility.GetSequence((ulong)SequenceDefine.Clips);
+                newId = utility.GetSequence((ulong)SequenceId.Clip);
             }
             log.InfoFormat("ClipEngine::CreateMergedClip adding clip {0} to recap {1}, zorder {2}", newId, imc.recapId, current);
 
@@ -1342,7 +1342,7 @@ public class ClipEngine : RecapwebDBEngine
             using (UtilityEngine utility = GetUtilityEngine())
             {
                 // The sequence is advanced only after the row exists, as in Create.
-                utility.UpdateSequence((ulong)SequenceDefine.Clips, newId);
+                utility.UpdateSequence((ulong)SequenceId.Clip, newId);
             }
 
             audioFile = imc.recapId + "_audiofile";
@@ -1620,7 +1620,7 @@ public class ClipEngine : RecapwebDBEngine
         return output;
     }
     #region Private Methods
-    internal ResultCode UpdateClip(ulong clipId, string clipFile)
+    public ResultCode UpdateClip(ulong clipId, string clipFile)
     {
         try
         {
