@@ -501,7 +501,7 @@ namespace recapweb.Controllers
                {
                     new Claim(JwtRegisteredClaimNames.Sub, _jwtSettings.Subject),
                     new Claim(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString()),
-                    new Claim(JwtRegisteredClaimNames.Iat, DateTime.UtcNow.ToString()),
+                    new Claim(JwtRegisteredClaimNames.Iat, EpochTime.GetIntDate(DateTime.UtcNow).ToString(), ClaimValueTypes.Integer64),
                     new Claim("name", c.name),
                     new Claim("lastname", c.lastname),
                     new Claim("role", c.roleId.ToString())
