@@ -171,7 +171,8 @@ CREATE TABLE IF NOT EXISTS clipsqueue (
 -- hashtagName must stay the second column: HashtagEngine reads `ha.*` by ordinal 1.
 CREATE TABLE IF NOT EXISTS hashtag (
   hashtagId BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-  hashtagName VARCHAR(255) NULL
+  hashtagName VARCHAR(255) NULL,
+  customerId BIGINT NULL
 );
 
 CREATE TABLE IF NOT EXISTS clips_hashtag (

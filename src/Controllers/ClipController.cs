@@ -351,7 +351,7 @@ namespace recapweb.Controllers
         {
             return ExecApi(() =>
             {
-                string rName = input.recapId.ToString();
+                string rName = input.clipId.ToString();
                 string clipName = _fileHelper.SaveVideo(input.clipString, "RecapClipFile", rName);
 
                 if (string.IsNullOrWhiteSpace(clipName)) { return ResultCode.GenericException; }
@@ -362,7 +362,7 @@ namespace recapweb.Controllers
 
                 using (IClipEngine eventEngine = GetClipEngine())
                 {
-                    if (eventEngine.UpdateClip(input.recapId, clipName) != ResultCode.Success) { return ResultCode.GenericException; }
+                    if (eventEngine.UpdateClip(input.clipId, clipName) != ResultCode.Success) { return ResultCode.GenericException; }
                     using (IRecapEngine recapEngine = new RecapEngine(_connectionStrings.DefaultConnection, log, _connectionStringManager, _fileHelper, _pushNotifications, _smtpSettings,_configurationSettings, _hostingEnvironment))
                     {
                         return recapEngine.NotifyJaldeTroPublished(new inNotifyJaldeTro { recapId = input.recapId });
@@ -386,7 +386,7 @@ namespace recapweb.Controllers
                 string rName;
                 string clipPreviewImgName;
 
-                rName = input.recapId.ToString();
+                rName = input.clipId.ToString();
                 clipPreviewImgName = String.Format("{0}-ClipPreviewImg",rName);
 
                 string ClipPreviewName = _fileHelper.SaveImage(input.clipString, "RecapClipFile", clipPreviewImgName);
@@ -398,7 +398,7 @@ namespace recapweb.Controllers
 
                     using (ClipEngine clipEngine = GetClipEngine())
                     {
-                        return clipEngine.UpdateClipPreviewImg(input.recapId, ClipPreviewName);
+                        return clipEngine.UpdateClipPreviewImg(input.clipId, ClipPreviewName);
                     }
                 }
                 else
@@ -438,6 +438,7 @@ namespace recapweb.Controllers
                         res.ss.executionStatus = false;
                         res.ss.errorCode = 99999999;
                         res.ss.errorMessage = "Clip already copied";
+                        return res;
 
                     }
                    

@@ -81,7 +81,7 @@ namespace recapweb.Controllers {
                         Collection c = collectionEngine.GetCollectionsById(input.Id).Data.Model!;
                         if (c != null && !string.IsNullOrEmpty(c.Cover))
                         {
-                            FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, c.Cover, log);
+                            FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, c.Cover.Replace(ClipHelper.WebPath, ""), log);
                         }
                     }
                 }
@@ -125,7 +125,7 @@ namespace recapweb.Controllers {
                         var c = collectionEngine.GetCollectionsById(input.Id).Data.Model!;
                         if (c != null && !string.IsNullOrEmpty(c.Cover))
                         {
-                            FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, c.Cover, log);
+                            FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, c.Cover.Replace(ClipHelper.WebPath, ""), log);
                         }
                     }
                 }

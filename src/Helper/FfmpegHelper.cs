@@ -126,7 +126,7 @@ namespace recapweb.Helper
         /// <summary>
         /// Joins the clips of an ffmpeg concat list ("file '&lt;path&gt;'" lines) into
         /// &lt;webRoot&gt;/stories/&lt;recapId&gt;.mp4 (1280x720, H.264/AAC), replacing the previous story only
-        /// when the new one is complete. False when ffmpeg fails (e.g. an empty list or a missing clip).
+        /// when the new one is complete; an empty list removes the story. False when ffmpeg fails.
         /// </summary>
         public static bool CreateStory(ulong recapId, string webRoot, string clipListFile, ILoggerManager log)
         {
@@ -135,6 +135,13 @@ namespace recapweb.Helper
             Directory.CreateDirectory(storiesFolder);
             string storyPath = Path.Combine(storiesFolder, recapId + ".mp4");
             string tempPath = TempPathFor(storyPath);
+
+            // A recap without clips has no story: the previous one goes.
+            if (new FileInfo(clipListFile).Length == 0)
+            {
+                File.Delete(storyPath);
+                return true;
+            }
 
             var args = new List<string> { "-f", "concat", "-safe", "0", "-i", clipListFile, "-vf", StoryScale };
             args.AddRange(H264Aac);

@@ -350,9 +350,9 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
                         // Hashtag subscribers receive the clip message individually, and only when
                         // the request asked for live notifications.
                         List<string> noticationToSubscriber = recapEngine.GetRecapHashtagNotificationList(recapOutput.Data.recapId);
-                        List<string> noticationToSubscriberClean = noticationToSubscriber.Where(w => tokenDeviceNotification.Any(a => a != w)).ToList();
+                        List<string> noticationToSubscriberClean = noticationToSubscriber.Where(w => !tokenDeviceNotification.Contains(w)).ToList();
                         foreach (string noticationToSubscriberCleanDeviceToken in noticationToSubscriberClean) {
-                            recapEngine.PushNotificationToFollowersForHashTag(message, noticationToSubscriberCleanDeviceToken, inData.recapId, inData.clipId);
+                            recapEngine.PushNotificationToFollowersForHashTag(message, noticationToSubscriberCleanDeviceToken, inData.recapId, newId);
                         }
                     }
                 }
@@ -369,9 +369,9 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
                     //invio le notifiche
                     if (inData.live_notification) {
                         List<string> noticationToSubscriber = recapEngine.GetRecapHashtagNotificationList(recapOutput.Data.recapId);
-                        List<string> noticationToSubscriberClean = noticationToSubscriber.Where(w => tokenDeviceNotification.Any(a => a != w)).ToList();
+                        List<string> noticationToSubscriberClean = noticationToSubscriber.Where(w => !tokenDeviceNotification.Contains(w)).ToList();
                         foreach (string noticationToSubscriberCleanDeviceToken in noticationToSubscriberClean) {
-                            recapEngine.PushNotificationToFollowersForHashTag(message, noticationToSubscriberCleanDeviceToken, inData.recapId, inData.clipId);
+                            recapEngine.PushNotificationToFollowersForHashTag(message, noticationToSubscriberCleanDeviceToken, inData.recapId, newId);
                         }
                     }
                 }
@@ -492,7 +492,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             log.InfoFormat("SaveClipHashtag clipId: {0}, hashtagId: {1}", inClipHashtag.clipId, inClipHashtag.hashtagId);
 
             //Check esistenza clip:
-            string query = "SELECT count(*) FROM clips_hashtag WHERE hashtagId = @hashtagId AND clipId = @clipId";
+            string query = "SELECT count(*) FROM hashtagcorrelation WHERE hashtagId = @hashtagId AND itemId = @clipId AND itemType = 1";
             List<MySqlParameter> mysqlParamList = new List<MySqlParameter>();
             mysqlParamList.Add(new MySqlParameter("@hashtagId", inClipHashtag.hashtagId));
             mysqlParamList.Add(new MySqlParameter("@clipId", inClipHashtag.clipId));
@@ -506,8 +506,8 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             }
 
             string insertClipHashtag = @"
-                   INSERT INTO clips_hashtag
-                    (clipId,hashtagId) VALUES (@clipId,@hashtagId);";
+                   INSERT INTO hashtagcorrelation
+                    (itemId,hashtagId,itemType) VALUES (@clipId,@hashtagId,1);";
 
             List<MySqlParameter> hashMysqlParamList = new List<MySqlParameter>();
             hashMysqlParamList.Add(new MySqlParameter("@clipId", inClipHashtag.clipId));

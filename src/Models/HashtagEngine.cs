@@ -512,7 +512,7 @@ namespace recapweb.Models
                 {
 
                     baseFromQuery += @"
-                        join hashtagsubscriptions on customer.customerId = hashtagsubscriptions.customerId
+                        join hashtagsubscriptions on hashtag.hashtagId = hashtagsubscriptions.hashtagId
                     ";
 
                     if (useAnd)
@@ -529,6 +529,13 @@ namespace recapweb.Models
                     // list has at least one id, so "in ()" is never produced.
                     sb.Append(string.Format("hashtagsubscriptions.customerId in ({0})", string.Join(",",
                         hashtagFilter.relatedCustomerIds)));
+                    useAnd = true;
+                }
+
+                if (hashtagFilter.ownerCustomerId != 0)
+                {
+                    sb.Append(useAnd ? " AND " : " WHERE ");
+                    sb.Append("hashtag.customerId = @customerId");
                     useAnd = true;
                 }
 
@@ -793,7 +800,7 @@ namespace recapweb.Models
             try
             {
                 // customerId is a ulong, so formatting it into the SQL can only produce digits.
-                var query = string.Format("SELECT ha.* FROM customerhashtag ch inner join hashtag ha on ch.hashtagId = ha.hashtagId WHERE customerId = {0}; ",
+                var query = string.Format("SELECT ha.* FROM customerhashtag ch inner join hashtag ha on ch.hashtagId = ha.hashtagId WHERE ch.customerId = {0}; ",
                                                             customerId);
 
 
@@ -832,8 +839,8 @@ namespace recapweb.Models
             {
                 // recapId is a ulong, so the formatted query holds only digits for the id.
                 var query = string.Format("SELECT ha.* " +
-                                          "FROM recaphashtags rc inner join hashtag ha on ha.hashtagId = rc.hashtagId " +
-                                          "WHERE recapId = {0}; ",
+                                          "FROM hashtagcorrelation rc inner join hashtag ha on ha.hashtagId = rc.hashtagId " +
+                                          "WHERE itemType = 2 AND itemId = {0}; ",
                                           recapId);
 
                 using (MySqlDataReader resultReader = GetDataFor(query))

@@ -291,14 +291,13 @@ namespace recapweb.Models
         }
 
         /// <summary>
-        /// Recaps linked to the hashtag, by CreateHashTagsList (recaphashtags) or by
-        /// HashtagEngine.AddRecap (hashtagcorrelation, itemType 2).
+        /// Recaps linked to the hashtag (hashtagcorrelation, itemType 2) by CreateHashTagsList or by
+        /// HashtagEngine.AddRecap.
         /// </summary>
         public Output<RecapListInfo> GetRecapListByIdHashtag(ulong hashtagId)
         {
             log.InfoFormat("RecapEngine::GetRecapListByIdHashtag hashtag {0}", hashtagId);
-            return GetListInfo(nameof(GetRecapListByIdHashtag), "WHERE r.recapId IN (SELECT recapId FROM recaphashtags WHERE hashtagId = @hashtagId)"
-                + " OR r.recapId IN (SELECT itemId FROM hashtagcorrelation WHERE itemType = 2 AND hashtagId = @hashtagId) ORDER BY r.dateCreation DESC",
+            return GetListInfo(nameof(GetRecapListByIdHashtag), "WHERE r.recapId IN (SELECT itemId FROM hashtagcorrelation WHERE itemType = 2 AND hashtagId = @hashtagId) ORDER BY r.dateCreation DESC",
                 new MySqlParameter("@hashtagId", hashtagId));
         }
 
@@ -507,22 +506,24 @@ namespace recapweb.Models
         }
 
         /// <summary>
-        /// Creates each missing hashtag (HashtagEngine.CreateIfNotExist) and links it to the recap
-        /// in recaphashtags once.
+        /// Creates each missing hashtag (HashtagEngine.CreateIfNotExist), links it to the recap once
+        /// (hashtagcorrelation, itemType 2, as HashtagEngine.AddRecap) and to the customer
+        /// (HashtagEngine.AssociaIfNotExist, read by GET /api/hashtag/getbycustomerId).
         /// </summary>
         public ResultCode CreateHashTagsList(inCreateHashtag input)
         {
             try
             {
                 log.InfoFormat("RecapEngine::CreateHashTagsList recap {0}, customer {1}", input.recapId, input.customerId);
-                string query = "INSERT INTO recaphashtags (recapId, hashtagId) SELECT @recapId, @hashtagId FROM DUAL"
-                             + " WHERE NOT EXISTS (SELECT 1 FROM recaphashtags WHERE recapId = @recapId AND hashtagId = @hashtagId)";
+                string query = "INSERT INTO hashtagcorrelation (itemId, hashtagId, itemType) SELECT @recapId, @hashtagId, 2 FROM DUAL"
+                             + " WHERE NOT EXISTS (SELECT 1 FROM hashtagcorrelation WHERE itemType = 2 AND itemId = @recapId AND hashtagId = @hashtagId)";
                 using (var hashtagEngine = new HashtagEngine(connectionString, log, ConnectionStringManager, fileHelper, pushNotifications, _smtpSettings, _configurationSettings, _hostingEnvironment))
                 {
                     foreach (string hashtag in input.hashTags)
                     {
                         ulong hashtagId = hashtagEngine.CreateIfNotExist(new inUpdatingHashtag { hashtagName = hashtag });
-                        if (hashtagId == 0 || ExecuteCommand(query, new MySqlParameter("@recapId", input.recapId), new MySqlParameter("@hashtagId", hashtagId)) != ResultCode.Success)
+                        if (hashtagId == 0 || ExecuteCommand(query, new MySqlParameter("@recapId", input.recapId), new MySqlParameter("@hashtagId", hashtagId)) != ResultCode.Success
+                            || hashtagEngine.AssociaIfNotExist(hashtagId, input.customerId) != ResultCode.Success)
                         {
                             log.WarnFormat("RecapEngine::CreateHashTagsList failed for hashtag {0}, recap {1}", hashtag, input.recapId);
                             return ResultCode.OperationFailed;
@@ -546,7 +547,7 @@ namespace recapweb.Models
             try
             {
                 log.InfoFormat("RecapEngine::GetRecapHashtagNotificationList recap {0}", recapId);
-                return GetTokens(" AND d.customerId IN (SELECT hs.customerId FROM hashtagsubscriptions hs JOIN recaphashtags rh ON rh.hashtagId = hs.hashtagId WHERE rh.recapId = @recapId)",
+                return GetTokens(" AND d.customerId IN (SELECT hs.customerId FROM hashtagsubscriptions hs JOIN hashtagcorrelation rh ON rh.hashtagId = hs.hashtagId WHERE rh.itemType = 2 AND rh.itemId = @recapId)",
                     new MySqlParameter("@recapId", recapId));
             }
             catch (Exception ex)
