@@ -175,12 +175,6 @@ CREATE TABLE IF NOT EXISTS hashtag (
   customerId BIGINT NULL
 );
 
-CREATE TABLE IF NOT EXISTS clips_hashtag (
-  clipId BIGINT NOT NULL,
-  hashtagId BIGINT NOT NULL,
-  PRIMARY KEY (clipId, hashtagId)
-);
-
 CREATE TABLE IF NOT EXISTS hashtagcorrelation (
   itemId BIGINT NOT NULL,
   hashtagId BIGINT NOT NULL,

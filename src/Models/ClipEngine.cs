@@ -302,7 +302,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
 
                             if (result != ResultCode.Success)
                             {
-                                log.WarnFormat("ClipEngine::Create impossibile salvare clips_hashtag clipId: {0}, hashtagId: {1}", clipId, hashtagId);
+                                log.WarnFormat("ClipEngine::Create impossibile salvare hashtagcorrelation clipId: {0}, hashtagId: {1}", clipId, hashtagId);
                                 ConnectionStringManager.Commit(false);
                                 return 0;
                             }

@@ -123,8 +123,8 @@ namespace recapweb.Models
             try
             {
                 log.InfoFormat("RecapEngine::Delete recap {0}", recapId);
-                string query = "DELETE FROM clips WHERE recapId = @recapId; DELETE FROM recapsubscriptions WHERE recapId = @recapId; DELETE FROM recaphashtags WHERE recapId = @recapId;"
-                             + " DELETE FROM hashtagcorrelation WHERE itemId = @recapId AND itemType = 2; DELETE FROM collectionsrecaps WHERE recapId = @recapId; DELETE FROM recaps WHERE recapId = @recapId";
+                string query = "DELETE FROM clips WHERE recapId = @recapId; DELETE FROM recapsubscriptions WHERE recapId = @recapId; "
+                             + "DELETE FROM hashtagcorrelation WHERE itemId = @recapId AND itemType = 2; DELETE FROM collectionsrecaps WHERE recapId = @recapId; DELETE FROM recaps WHERE recapId = @recapId";
                 ConnectionStringManager.BeginTransaction();
                 if (ExecuteCommand(query, new MySqlParameter("@recapId", recapId)) != ResultCode.Success)
                 {
