@@ -171,8 +171,7 @@ CREATE TABLE IF NOT EXISTS clipsqueue (
 -- hashtagName must stay the second column: HashtagEngine reads `ha.*` by ordinal 1.
 CREATE TABLE IF NOT EXISTS hashtag (
   hashtagId BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-  hashtagName VARCHAR(255) NULL,
-  customerId BIGINT NULL
+  hashtagName VARCHAR(255) NULL
 );
 
 CREATE TABLE IF NOT EXISTS hashtagcorrelation (

@@ -207,6 +207,7 @@ namespace recapweb.Controllers
                         }
 
                         Customer customer = getCustomer.Data;
+                        bool restoreDeleted = false;
 
                         if (customer.status == (int)CustomerStatus.deleted)
                         {
@@ -218,15 +219,7 @@ namespace recapweb.Controllers
 
                                 if ( customer.dateDeleted.Value.Date >= adesso.AddDays(-30) && customer.dateDeleted.Value.Date <= adesso)
                                 {
-                                    ResultCode rcSetNull = ce.SetNullDateDeleteCustomer(customer.customerId);
-                                    if (rcSetNull != ResultCode.Success)
-                                    {
-                                        log.InfoFormat("AuthenticationController::DoLogin account deleted: {0}", inData.account);
-                                        result.ss.executionStatus = false;
-                                        result.ss.errorCode = (int)ResultCode.InvalidUser;
-                                        result.ss.errorMessage = errorMsg_IT.GetMessage(ResultCode.InvalidUser);
-                                        return Ok(result);
-                                    }
+                                    restoreDeleted = true;
                                 }
                             }
                             else
@@ -278,6 +271,15 @@ namespace recapweb.Controllers
                             result.ss.executionStatus = false;
                             result.ss.errorCode = (int)ResultCode.BadPassword;
                             result.ss.errorMessage = errorMsg_IT.GetMessage(ResultCode.BadPassword);
+                            return Ok(result);
+                        }
+
+                        if (restoreDeleted && ce.SetNullDateDeleteCustomer(customer.customerId) != ResultCode.Success)
+                        {
+                            log.InfoFormat("AuthenticationController::DoLogin account deleted: {0}", inData.account);
+                            result.ss.executionStatus = false;
+                            result.ss.errorCode = (int)ResultCode.InvalidUser;
+                            result.ss.errorMessage = errorMsg_IT.GetMessage(ResultCode.InvalidUser);
                             return Ok(result);
                         }
 

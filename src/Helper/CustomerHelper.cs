@@ -144,7 +144,7 @@ namespace recapweb.Helper
                 passowrd = reader.GetNullableString("password"),
                 roleId = reader.GetUlong("roleId"),
                 status = reader.GetInt32("status"),
-                Description = reader.GetNullableString("description"),
+                Description = HttpUtility.UrlDecode(reader.GetNullableString("description")),
                 imageProfilo = reader.GetNullableString("imageProfilo"),
             };
 

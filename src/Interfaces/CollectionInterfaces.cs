@@ -14,7 +14,7 @@ namespace recapweb.Interfaces
     public class CollectionInsUpd : CollectionBase
     {
         public ulong CustomerId { get; set; }
-        public List<ulong> RecapIds { get; set; }
+        public List<ulong> RecapIds { get; set; } = new List<ulong>();
         public string Title { get; set; }
     }
 

@@ -501,7 +501,7 @@ namespace recapweb.Models
                     // The customer join is appended to the FROM text, not to sb, because sb holds
                     // only the WHERE conditions collected so far.
                     baseFromQuery += @"
-                        join customer on customer.customerId = hashtag.customerId
+                        join customerhashtag ch on ch.hashtagId = hashtag.hashtagId join customer on customer.customerId = ch.customerId
                     ";
 
                     sb.Append("customer.name = @ownerCustomerName");
@@ -535,7 +535,7 @@ namespace recapweb.Models
                 if (hashtagFilter.ownerCustomerId != 0)
                 {
                     sb.Append(useAnd ? " AND " : " WHERE ");
-                    sb.Append("hashtag.customerId = @customerId");
+                    sb.Append("hashtag.hashtagId in (SELECT hashtagId FROM customerhashtag WHERE customerId = @customerId)");
                     useAnd = true;
                 }
 

@@ -214,6 +214,10 @@ namespace recapweb.Tests
             Assert.Equal(2, Convert.ToInt32(ApiFixture.Scalar("SELECT status FROM customer WHERE customerId = @id", ("@id", me.CustomerId))));
             Assert.Equal(DateTime.UtcNow.Date, Convert.ToDateTime(ApiFixture.Scalar("SELECT dateDeleted FROM customer WHERE customerId = @id", ("@id", me.CustomerId))).Date);
 
+            // A wrong password is refused and leaves the account deleted.
+            var wrong = await api.PostJson("/api/authentication/login", new { account = me.Name, password = me.Password + "x", locale = "it" });
+            Assert.False(wrong.GetProperty("ss").GetProperty("executionStatus").GetBoolean());
+            Assert.Equal(2, Convert.ToInt32(ApiFixture.Scalar("SELECT status FROM customer WHERE customerId = @id", ("@id", me.CustomerId))));
             await api.Login(me.Name, me.Password);
             Assert.Equal(1, Convert.ToInt32(ApiFixture.Scalar("SELECT status FROM customer WHERE customerId = @id", ("@id", me.CustomerId))));
             Assert.Equal(DBNull.Value, ApiFixture.Scalar("SELECT dateDeleted FROM customer WHERE customerId = @id", ("@id", me.CustomerId)));
@@ -333,6 +337,7 @@ namespace recapweb.Tests
             var activity = (await api.GetJson($"/api/customer/listActivityCustomersFollowed/{me.CustomerId}", me.Token)).GetProperty("data");
             Ok(activity.GetProperty("ss"));
             var followed = activity.GetProperty("customers").EnumerateArray().Single(c => c.GetProperty("customerId").GetUInt64() == star.CustomerId);
+            Assert.Equal("test account", followed.GetProperty("description").GetString());
             var recap = Assert.Single(followed.GetProperty("recaps").EnumerateArray());
             Assert.Equal(recapId, recap.GetProperty("recapId").GetUInt64());
             Assert.Equal(new[] { clipId }, Ids(recap.GetProperty("clips"), "clipId"));

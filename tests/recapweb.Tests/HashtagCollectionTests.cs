@@ -48,8 +48,8 @@ namespace recapweb.Tests
             string name = UniqueName("hf") + "z";
             ulong id = await Hashtag(owner, name);
             ulong other = await Hashtag(owner, UniqueName("hf"));
-            // Test data: no route writes the owner column that the owner filters read.
-            Execute("UPDATE hashtag SET customerId = @c WHERE hashtagId = @h", ("@c", owner.CustomerId), ("@h", id));
+            // The owner filters read the customer's hashtags, given to the customer's recaps.
+            Ok(await api.PostJson("/api/recap/createrecaphashtag", new { customerId = owner.CustomerId, recapId = await Recap(owner), hashTags = new[] { name } }, owner.Token));
             Ok(await api.PostJson("/api/hashtag/subscribe", new { hashtagId = other, customerId = fan.CustomerId }, fan.Token));
 
             Assert.Equal(new[] { id }, await Find(new { hashtagId = id }));
@@ -174,6 +174,13 @@ namespace recapweb.Tests
 
             var refused = await api.PostJson("/api/collection/create", new { CustomerId = owner.CustomerId, Title = "x", RecapIds = new[] { UniqueNumber() } }, owner.Token);
             Assert.Equal(25, refused.GetProperty("ss").GetProperty("errorCode").GetInt32());
+
+            // Recaps may be added later: a collection is created and renamed without any.
+            var empty = await api.PostJson("/api/collection/create", new { CustomerId = owner.CustomerId, Title = "Empty" }, owner.Token);
+            Ok(empty.GetProperty("ss"));
+            ulong emptyId = empty.GetProperty("collectionId").GetUInt64();
+            Ok(await api.PostJson("/api/collection/update", new { Id = emptyId, CustomerId = owner.CustomerId, Title = "Still empty" }, owner.Token));
+            Assert.Equal("Still empty", (await api.GetJson($"/api/collection/{emptyId}")).GetProperty("model").GetProperty("title").GetString());
         }
 
         [Fact]
