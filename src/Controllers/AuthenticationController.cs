@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.IdentityModel.Tokens;
 using recapweb.Common;
@@ -134,7 +135,7 @@ namespace recapweb.Controllers
                         result.ss.SetSuccess();
                         result.customerId = customer.customerId;
                         result.roleId = customer.roleId;
-                        result.roleDescription = getRole.Data.roleDescription;
+                        result.roleDescription = getRole.Data?.roleDescription;
                         result.name = customer.name;
                         result.lastName = customer.lastname;
                         result.firstaccess = customer.firstaccess;
@@ -222,7 +223,8 @@ namespace recapweb.Controllers
                                     restoreDeleted = true;
                                 }
                             }
-                            else
+
+                            if (!restoreDeleted)
                             { 
                                 log.InfoFormat("AuthenticationController::DoLogin account deleted: {0}", inData.account);
                                 result.ss.executionStatus = false;
@@ -243,7 +245,7 @@ namespace recapweb.Controllers
                             return Ok(result);
                         }
 
-                        if (customer.failedLoginCount == _configurationSettings.MaxPasswordRetry)
+                        if (customer.failedLoginCount >= _configurationSettings.MaxPasswordRetry)
                         {
                             var last = DateTime.Now;
                             var diff = last.Subtract(customer.failedLogin.Value);
@@ -268,6 +270,7 @@ namespace recapweb.Controllers
                             log.InfoFormat("AuthenticationController::DoLogin account {0} bad password", inData.account);
                             customer.failedLoginCount++;
                             customer.failedLogin = DateTime.Now;
+                            ce.UpdateFailedLogin(customer.customerId, customer.failedLoginCount, customer.failedLogin);
                             result.ss.executionStatus = false;
                             result.ss.errorCode = (int)ResultCode.BadPassword;
                             result.ss.errorMessage = errorMsg_IT.GetMessage(ResultCode.BadPassword);
@@ -295,18 +298,23 @@ namespace recapweb.Controllers
                             log.WarnFormat("AuthenticationController::DoLogin account {0} bad name", inData.account);
                             customer.failedLoginCount++;
                             customer.failedLogin = DateTime.Now;
+                            ce.UpdateFailedLogin(customer.customerId, customer.failedLoginCount, customer.failedLogin);
                             result.ss.executionStatus = false;
                             result.ss.errorCode = (int)ResultCode.InvalidUser;
                             result.ss.errorMessage = errorMsg_IT.GetMessage(ResultCode.InvalidUser);
                             return Ok(result);
                         }
 
+                        if (customer.failedLoginCount > 0)
+                        {
+                            ce.UpdateFailedLogin(customer.customerId, 0, customer.failedLogin);
+                        }
                         ce.UpdateFirstAccess(customer.customerId);
                         result.ss.SetSuccess();
                         result.customerId = customer.customerId;
 
                         result.roleId = customer.roleId;
-                        result.roleDescription = getRole.Data.roleDescription;
+                        result.roleDescription = getRole.Data?.roleDescription;
                         result.name = customer.name;
                         result.lastName = customer.lastname;
                         result.firstaccess = customer.firstaccess;
@@ -358,7 +366,7 @@ namespace recapweb.Controllers
                     if (inData.account.Contains(' '))
                     {
                         log.WarnFormat("AuthenticationController::CustomerRegistration Account {0} cannot contain the space character", inData.account);
-                        result.ss.executionStatus = true;
+                        result.ss.executionStatus = false;
                         result.ss.errorCode = (int)ResultCode.AccountSpaceCharacter;
                         result.ss.errorMessage = errorMsg_IT.GetMessage(ResultCode.AccountSpaceCharacter);
                         return result;
@@ -370,7 +378,7 @@ namespace recapweb.Controllers
                     if (rc != ResultCode.UserNotFound)
                     {
                         log.WarnFormat("AuthenticationController::CustomerRegistration Account {0} already exist", inData.account);
-                        result.ss.executionStatus = true;
+                        result.ss.executionStatus = false;
                         result.ss.errorCode = (int)ResultCode.AccountAlreadyExist;
                         result.ss.errorMessage = errorMsg_IT.GetMessage(ResultCode.AccountAlreadyExist);
                         return result;
@@ -382,7 +390,7 @@ namespace recapweb.Controllers
                     if (rcMail != ResultCode.UserNotFound)
                     {
                         log.WarnFormat("AuthenticationController::CustomerRegistration Mail addresss {0} already exist", mailAddress);
-                        result.ss.executionStatus = true;
+                        result.ss.executionStatus = false;
                         result.ss.errorCode = (int)ResultCode.MailAddressAlreadyExist;
                         result.ss.errorMessage = errorMsg_IT.GetMessage(ResultCode.MailAddressAlreadyExist);
                         return result;
@@ -394,7 +402,7 @@ namespace recapweb.Controllers
                     if (crr.result != 0)
                     {
                         log.WarnFormat("AuthenticationController::CustomerRegistration Account {0} registration failed", inData.account);
-                        result.ss.executionStatus = true;
+                        result.ss.executionStatus = false;
                         result.ss.errorCode = (int)ResultCode.RegistrationFailed;
                         result.ss.errorMessage = errorMsg_IT.GetMessage(ResultCode.RegistrationFailed);
                         return result;
@@ -413,7 +421,7 @@ namespace recapweb.Controllers
                         result.customerId = customerId;
                         result.smid = SmidEncoder.GenerateCookie(inData.account, hostname);
                         result.roleId = inData.roleId;
-                        result.roleDescription = getRole.Data.roleDescription;
+                        result.roleDescription = getRole.Data?.roleDescription;
                         result.name = inData.name;
                         result.lastName = inData.lastname;
                         result.email = ce.GetCustomerEmail(customerId);
@@ -506,7 +514,8 @@ namespace recapweb.Controllers
                     new Claim(JwtRegisteredClaimNames.Iat, EpochTime.GetIntDate(DateTime.UtcNow).ToString(), ClaimValueTypes.Integer64),
                     new Claim("name", c.name),
                     new Claim("lastname", c.lastname),
-                    new Claim("role", c.roleId.ToString())
+                    new Claim("role", c.roleId.ToString()),
+                    new Claim("customerId", c.customerId.ToString())
                 };
 
                 var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_jwtSettings.key));
@@ -525,11 +534,12 @@ namespace recapweb.Controllers
             catch (Exception e)
             {
                 log.ErrorFormat("AuthenticationController::GetBearerToken failed. Rc: {0} - {1}", e.HResult, e.Message);
-                return "";
+                throw;
             }
         }
 
 
+        [Authorize]
         [HttpGet("/api/authentication/accesstoken")]
         public string AccessToken()
         {

@@ -71,7 +71,7 @@ namespace recapweb.Controllers {
                     // Create the collection
                     outCreate = collectionEngine.Create(input);
 
-                    if (!string.IsNullOrEmpty(input.Cover))
+                    if (outCreate.ss.executionStatus && !string.IsNullOrEmpty(input.Cover))
                     {
                         // Save the file with the thumbnail
                         input.Id = outCreate.collectionId;
@@ -109,6 +109,11 @@ namespace recapweb.Controllers {
             {
                 // Check if the collection belongs to the customerInfo
                 ResultCode rc = collectionEngine.IsErrorCollectionCrud(input.CustomerId, input.Id, input.RecapIds, null);
+                // The customer named must be the one the bearer token was issued to
+                if (rc == ResultCode.V2_NoError && User.FindFirst("customerId")?.Value != input.CustomerId.ToString())
+                {
+                    rc = ResultCode.ActionNotAllowed;
+                }
 
                 if (rc == ResultCode.V2_NoError)
                 {

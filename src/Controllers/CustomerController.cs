@@ -495,6 +495,7 @@ namespace recapweb.Controllers
             catch (Exception ex)
             {
                 log.ErrorFormat("CustomerController::GetListSportCategories failed. idCustomer: {0}, Rc: {1} - {2}", customerId, ex.HResult, ex.Message);
+                output.ResultCode = ResultCode.GenericException;
             }
 
             return output;

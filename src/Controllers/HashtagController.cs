@@ -270,6 +270,13 @@ namespace recapweb.Controllers
             {
                 log.InfoFormat("HashtagController::followHashtag: customerId:{0}, hashtagId {1}", hashtagCustomerInfo.customerId, hashtagCustomerInfo.hashtagId);
 
+                // The customer named must be the one the bearer token was issued to
+                if (User.FindFirst("customerId")?.Value != hashtagCustomerInfo.customerId.ToString())
+                {
+                    ss.SetKoAction(ResultCode.ActionNotAllowed);
+                    return ss;
+                }
+
                 using (HashtagEngine hashtagEngine = GetHashtagEngine())
                 {
 

@@ -59,7 +59,6 @@ namespace recapweb.Controllers
             }
 		}
 
-		[AllowAnonymous]
 		[HttpGet]
 		[Route("/api/media/mail/test")]
 		public IActionResult TestMail()

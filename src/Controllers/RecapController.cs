@@ -582,6 +582,10 @@ namespace recapweb.Controllers
                     }
                     input.clipId = clipId;
                     rc = engine.SaveClipFiles(input);
+                    if (rc != ResultCode.Success)
+                    {
+                        return rc;
+                    }
                     using (var clipEngine=new ClipEngine(_connectionStrings.DefaultConnection, log, _connectionStringManager, _fileHelper, _pushNotifications, _smtpSettings, _configurationSettings, _hostingEnvironment))
                     {
                         var clip=clipEngine.GetClipById(input.clipId, false);

@@ -14,13 +14,11 @@ namespace recapweb.Interfaces
             errorCode = (int)ResultCode.Success;
             errorMessage = "";
         }
-        /// <summary>
-        /// Leaves errorMessage unchanged, so a text from an earlier failure stays.
-        /// </summary>
         public void SetSuccess()
         {
             executionStatus = true;
             errorCode = (int)ResultCode.Success;
+            errorMessage = "";
         }
         public void SetBadParameters()
         {

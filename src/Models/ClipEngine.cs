@@ -388,9 +388,8 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
         }
     }
     /// <summary>
-    /// Rewrites zorder as a gap-free sequence starting at 0. Clips are read in descending zorder,
-    /// so the highest current value gets 0 and the order is reversed. For example, zorders 0,2,5
-    /// become 2,1,0 respectively. Returns false only on an exception.
+    /// Rewrites zorder as a gap-free sequence starting at 0, keeping the clips' order. For example,
+    /// zorders 0,2,5 become 0,1,2 respectively. Returns false only on an exception.
     /// </summary>
     internal bool OrderClip(ulong recapid)
     {
@@ -398,7 +397,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
         {
             log.InfoFormat("ClipEngine::OrderClip invoked for recap {0}", recapid);
             // legge gli zorder attuali per i filmati del recap e li riclassifica in modo da non avere buchi
-            string query = "SELECT clipId, zorder FROM clips WHERE recapId = @recapid ORDER BY zorder DESC";
+            string query = "SELECT clipId, zorder FROM clips WHERE recapId = @recapid ORDER BY zorder";
             List<ClipZorder> clipZordelList = new List<ClipZorder>();
             using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@recapid", recapid)))
             {
@@ -542,7 +541,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             ulong clipId = inCreationalClip.clipId;
 
             //file
-            log.InfoFormat("ClipEngine::SaveClipFiles buffer size {0}", inCreationalClip.clipFile.Length);
+            log.InfoFormat("ClipEngine::SaveClipFiles buffer size {0}", inCreationalClip.clipFile?.Length);
             if (!string.IsNullOrWhiteSpace(inCreationalClip.clipFile))
             {
                 // The file names used here (clipId, logo1_, logo2_, logoEvent_) must match the
@@ -1383,12 +1382,12 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
         return AlterRecapCount(clipId, false);
     }
     /// <summary>
-    /// Adds or subtracts 1 from countOnRecaps in its own transaction. The WHERE clause only touches
+    /// Adds or subtracts 1 from countOnRecaps in its own transaction. A decrement only touches
     /// rows whose counter is already above 0.
     /// </summary>
     private ResultCode AlterRecapCount(ulong clipId, bool increment)
     {
-        string query = "UPDATE clips SET countOnRecaps = countOnRecaps {0} 1 WHERE clipId = @clipId AND countOnRecaps > 0";
+        string query = "UPDATE clips SET countOnRecaps = countOnRecaps {0} 1 WHERE clipId = @clipId" + (increment ? "" : " AND countOnRecaps > 0");
         query = query.Replace("{0}", increment ? "+" : "-");
         var mysqlParamList = new List<MySqlParameter>();
         mysqlParamList.Add(new MySqlParameter("@clipId", clipId));

@@ -66,6 +66,10 @@ namespace recapweb.Models
             {
                 clipEngine.Dispose();
             }
+            if (hashtagEngine is not null)
+            {
+                hashtagEngine.Dispose();
+            }
         }
 
         #region Methods
@@ -87,6 +91,16 @@ namespace recapweb.Models
                 log.ErrorFormat("CustomerEngine::UpdateFirstAccess customer: {0}, HR: {1}, Msg: {2}", customerId, e.HResult, e.Message);
                 return false;
             }
+        }
+        public ResultCode UpdateFailedLogin(ulong customerId, int failedLoginCount, DateTime? failedLogin)
+        {
+            var sql = "UPDATE customer SET failedLoginCount = @failedLoginCount, failedLoginTime = @failedLoginTime WHERE customerId = @customerId";
+            var param = new List<MySqlParameter>();
+            param.Add(new MySqlParameter("@failedLoginCount", failedLoginCount));
+            param.Add(new MySqlParameter("@failedLoginTime", failedLogin));
+            param.Add(new MySqlParameter("@customerId", customerId));
+
+            return ExecuteCommand(sql, param.ToArray());
         }
         internal string GetCustomerAccount(ulong customerId)
         {
@@ -562,7 +576,7 @@ namespace recapweb.Models
 
                 // The commit happens before the mail is sent, so a mail failure cannot undo the
                 // registration. An exception after this point still sets result 19, even though
-                // the rows are already saved.
+                // the rows are already saved; one before it rolls the registration back.
                 ConnectionStringManager.Commit(true);
 
                 //Inizio processo di notifica per account
@@ -580,6 +594,7 @@ namespace recapweb.Models
             catch (Exception e)
             {
                 log.ErrorFormat("CustomerEngine::CustomerRegistration user: {0}, HR: {1}, Msg: {2}", inData.account, e.HResult, e.Message);
+                ConnectionStringManager.Commit(false);
                 result.result = 19;
             }
 
@@ -724,6 +739,7 @@ namespace recapweb.Models
         public Output<List<CustomerInfo>> GetCustomerMailAddress(int status, ulong roleId, DateTime dateDeleted)
         {
             var result = new Output<List<CustomerInfo>>();
+            result.Data = new List<CustomerInfo>();
 
             try
             {
@@ -1338,7 +1354,7 @@ namespace recapweb.Models
             try
             {
                 var sql = new StringBuilder();
-                sql.Append("UPDATE customer SET status = 2, dateDeleted = CURDATE() WHERE customerId IN (@customerIds)");
+                sql.Append("UPDATE customer SET status = 2, dateDeleted = CURDATE() WHERE FIND_IN_SET(customerId, REPLACE(@customerIds, ' ', ''))");
 
                 var param = new List<MySqlParameter>
                 {
@@ -2053,6 +2069,7 @@ namespace recapweb.Models
                 param.Add(new MySqlParameter("@customerId", customerLikeClipIn.customerId));
                 param.Add(new MySqlParameter("@clipId", customerLikeClipIn.clipId));
 
+                bool liked = ExecuteScalar<long>("SELECT COUNT(*) FROM recap.customerlikes WHERE customerId = @customerId And clipId = @clipId", param.ToArray()) > 0;
                 ExecuteCommand(sql.ToString(), param.ToArray());
 
                 // Visualizzo il numero di like delle clip x Stats Clip
@@ -2066,9 +2083,9 @@ namespace recapweb.Models
                     {
                         num_like = Convert.ToInt32(reader["clipLike"]);
                         // The stored like counter is decremented only while it is above zero, so
-                        // it never goes negative. A clip with no clipstatistics row is left
-                        // untouched.
-                        if (num_like > 0)
+                        // it never goes negative, and only when a like of this customer was
+                        // removed. A clip with no clipstatistics row is left untouched.
+                        if (num_like > 0 && liked)
                         {
                             num_like--;
                             isChange = true;
@@ -2193,12 +2210,15 @@ namespace recapweb.Models
                     sql.Clear();
                     // Any row for this deviceId that belongs to another customer is removed, so a
                     // physical device stays registered to only the customer who last refreshed
-                    // from it.
+                    // from it. Rows without a deviceId name no device and are kept.
                     sql.Append("DELETE FROM customerdevice WHERE deviceId = @deviceId AND customerId <> @customerId");
-                    ExecuteCommand(sql.ToString(), param.ToArray());
+                    if (refreshToken.deviceId != string.Empty)
+                    {
+                        ExecuteCommand(sql.ToString(), param.ToArray());
+                    }
                 }
 
-                // All of the steps above commit together. An exception skips this commit and
+                // All of the steps above commit together. An exception rolls them back and
                 // returns GenericException.
                 ConnectionStringManager.Commit(true);
                 return ResultCode.Success;
@@ -2206,6 +2226,7 @@ namespace recapweb.Models
             catch (Exception e)
             {
                 log.ErrorFormat("CustomerEngine::UpdateCustomerToken customerId: {0}, HR: {1}, Msg: {2}", refreshToken.customerId, e.HResult, e.Message);
+                ConnectionStringManager.Commit(false);
                 return ResultCode.GenericException;
             }
         }

@@ -103,7 +103,9 @@ namespace recapweb.Tests
             var user = await api.RegisterConfirmAndLogin("taken");
             string fresh = ApiFixture.UniqueName("free");
 
-            Assert.Equal((int)ResultCode.AccountSpaceCharacter, Code(await Register("with " + fresh, fresh + "@mail.example")));
+            var spaced = await Register("with " + fresh, fresh + "@mail.example");
+            Assert.Equal((int)ResultCode.AccountSpaceCharacter, Code(spaced));
+            Assert.False(spaced.GetProperty("ss").GetProperty("executionStatus").GetBoolean());
             Assert.Equal((int)ResultCode.AccountAlreadyExist, Code(await Register(user.Name, fresh + "@mail.example")));
             Assert.Equal((int)ResultCode.MailAddressAlreadyExist, Code(await Register(fresh, user.Mail)));
             Assert.Equal(0L, ApiFixture.Scalar("SELECT COUNT(*) FROM customer WHERE account LIKE @a", ("@a", "%" + fresh)));
@@ -134,6 +136,12 @@ namespace recapweb.Tests
             Assert.Equal((int)ResultCode.BadPassword, Code(wrong));
             Assert.Equal(JsonValueKind.Null, wrong.GetProperty("token").ValueKind);
             Assert.Equal((int)ResultCode.BadParameters, Code(await Login(user.Name, " ")));
+
+            // A right password clears the count; five wrong ones in a row lock the account.
+            Assert.Equal(0, Code(await Login(user.Name, user.Password)));
+            for (int i = 0; i < 5; i++)
+                Assert.Equal((int)ResultCode.BadPassword, Code(await Login(user.Name, user.Password + "x")));
+            Assert.Equal((int)ResultCode.MaxPasswordRetry, Code(await Login(user.Name, user.Password)));
         }
 
         [Fact]
@@ -165,6 +173,12 @@ namespace recapweb.Tests
             // The same device keeps one row, with its latest token.
             Assert.Equal(token + "b", ApiFixture.Scalar(sql, ("@id", user.CustomerId)));
             Assert.Equal(1L, ApiFixture.Scalar("SELECT COUNT(*) FROM customerdevice WHERE customerId = @id", ("@id", user.CustomerId)));
+
+            // Devices sent without an id are kept for each customer.
+            var other = await api.RegisterConfirmAndLogin("device");
+            foreach (var account in new[] { user, other })
+                Assert.True((await api.PostJson("/api/customer/refreshToken", new { customerId = account.CustomerId, tokenDevice = token + account.CustomerId }, account.Token)).GetProperty("executionStatus").GetBoolean());
+            Assert.Equal(2L, ApiFixture.Scalar("SELECT COUNT(*) FROM customerdevice WHERE tokenDevice IN (@a, @b)", ("@a", token + user.CustomerId), ("@b", token + other.CustomerId)));
 
             var logout = await api.PostJson("/api/authentication/logout", new { customerId = user.CustomerId, deviceId = "phone1" });
             Assert.True(logout.GetProperty("executionStatus").GetBoolean());
@@ -251,7 +265,8 @@ namespace recapweb.Tests
             Assert.Contains($"\"token\":\"{device}\"", File.ReadAllText(messages));
 
             // The stand-in's send endpoint takes only tokens it issued.
-            string accessToken = (await api.GetJson("/api/authentication/accesstoken")).GetString();
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Get, "/api/authentication/accesstoken")).StatusCode);
+            string accessToken = (await api.GetJson("/api/authentication/accesstoken", user.Token)).GetString();
             using var standIn = new HttpClient();
             var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:5055/v1/projects/recapweb-test/messages:send")
             {

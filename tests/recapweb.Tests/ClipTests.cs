@@ -43,6 +43,10 @@ namespace recapweb.Tests
             Assert.Equal("FF0000", Pixel(Stored(clipId + ".jpg")));
             Assert.Equal("mjpeg,16,16", Probe(Path.Combine(api.ContentRoot, "RecapClipLogoFile", $"logoEvent_{clipId}.jpg"), "stream=codec_name,width,height"));
             Assert.InRange(Duration(Story(recapId)), 1.9, 2.2);
+
+            // a clip sent with its preview and no video keeps the preview
+            Ok(await CreateClip(user, recapId, null, new() { ["clipPreviewImg"] = logo }));
+            Assert.Equal($"RecapClipFile/{LastClip(recapId)}.jpg", Scalar("SELECT clipPreviewImg FROM clips WHERE clipId = @id", ("@id", LastClip(recapId))));
         }
 
         [Fact]

@@ -224,6 +224,11 @@ namespace recapweb.Tests
 
             var unknown = await api.GetJson($"/api/customer/delete/{ApiFixture.UniqueNumber()}", me.Token);
             Assert.False(unknown.GetProperty("executionStatus").GetBoolean());
+
+            // Past 30 days the account stays deleted.
+            ApiFixture.Execute("UPDATE customer SET status = 2, dateDeleted = CURDATE() - INTERVAL 31 DAY WHERE customerId = @id", ("@id", me.CustomerId));
+            var late = await api.PostJson("/api/authentication/login", new { account = me.Name, password = me.Password, locale = "it" });
+            Assert.Equal((int)recapweb.Interfaces.ResultCode.InvalidUser, late.GetProperty("ss").GetProperty("errorCode").GetInt32());
         }
 
         [Fact]
@@ -415,6 +420,9 @@ namespace recapweb.Tests
             Ok(liked.GetProperty("ss"));
             Assert.Equal(new[] { clipId }, Ids(liked.GetProperty("entities"), "clipId"));
             Assert.Equal(1L, Convert.ToInt64(ApiFixture.Scalar("SELECT COUNT(*) FROM customer_preferiti WHERE customerId = @m", ("@m", me.CustomerId))));
+            Assert.Equal(1, Likes());
+            // who never liked it takes no like away
+            Ok(await api.PostJson("/api/customer/unLikeClip", new { customerId = star.CustomerId, clipId }, star.Token));
             Assert.Equal(1, Likes());
 
             Ok(await api.PostJson("/api/customer/unLikeClip", like, me.Token));

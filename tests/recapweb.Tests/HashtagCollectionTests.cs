@@ -135,6 +135,8 @@ namespace recapweb.Tests
             ulong id = await Hashtag(fan, name);
 
             Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, "/api/hashtag/follow", new { hashtagId = id, customerId = fan.CustomerId })).StatusCode);
+            var other = await api.RegisterConfirmAndLogin("hcfox");
+            Assert.False((await api.PostJson("/api/hashtag/follow", new { hashtagId = id, customerId = fan.CustomerId }, other.Token)).GetProperty("executionStatus").GetBoolean());
             Ok(await api.PostJson("/api/hashtag/follow", new { hashtagId = id, customerId = fan.CustomerId }, fan.Token));
             var followed = await api.GetJson($"/api/hashtag/myfollowedhashtag/{fan.CustomerId}", fan.Token);
             Assert.Equal(id, followed[0].GetProperty("hashtagId").GetUInt64());
@@ -167,6 +169,8 @@ namespace recapweb.Tests
             Assert.Equal(new[] { second }, Ids(model, "recaps", "recapId"));
 
             var other = await api.RegisterConfirmAndLogin("hccox");
+            Assert.False((await api.PostJson("/api/collection/update", new { Id = id, CustomerId = owner.CustomerId, Title = "Not mine" }, other.Token)).GetProperty("executionStatus").GetBoolean());
+            Assert.Equal("Renamed", (await api.GetJson($"/api/collection/{id}")).GetProperty("model").GetProperty("title").GetString());
             Assert.Equal(29, (await api.PostJson("/api/collection/delete", new { CustomerId = other.CustomerId, CollectionId = id }, other.Token)).GetProperty("errorCode").GetInt32());
             Ok(await api.PostJson("/api/collection/delete", new { CustomerId = owner.CustomerId, CollectionId = id }, owner.Token));
             Assert.Equal(JsonValueKind.Null, (await api.GetJson($"/api/collection/{id}")).GetProperty("model").ValueKind);

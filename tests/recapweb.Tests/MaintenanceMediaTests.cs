@@ -76,7 +76,9 @@ namespace recapweb.Tests
         {
             long before = File.Exists(ApiFixture.SmtpLog) ? new FileInfo(ApiFixture.SmtpLog).Length : 0;
 
-            var response = await api.Send(HttpMethod.Get, "/api/media/mail/test");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Get, "/api/media/mail/test")).StatusCode);
+            var user = await api.RegisterConfirmAndLogin("mailtest");
+            var response = await api.Send(HttpMethod.Get, "/api/media/mail/test", null, user.Token);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("Mail send", await response.Content.ReadAsStringAsync());
 

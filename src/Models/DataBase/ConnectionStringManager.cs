@@ -92,7 +92,8 @@ namespace recapweb.Models.DataBase
         }
 
         /// <summary>
-        /// Passing false rolls back instead; with no transaction pending this does nothing.
+        /// Passing false rolls back instead; with no transaction pending this does nothing. A
+        /// failed commit is thrown to the caller; the transaction is cleared either way.
         /// </summary>
         public void Commit(bool bCommit = true)
         {
@@ -104,14 +105,19 @@ namespace recapweb.Models.DataBase
                     this._transaction.Commit();
                 else
                     this._transaction.Rollback();
-                // Clearing the field lets the next BeginTransaction start clean without rolling
-                // back.
-                this._transaction.Dispose();
-                this._transaction = null;
             }
             catch (Exception exception)
             {
                 this.log.WarnFormat("Commit - Eccezione generica. HR {0} - {1}", exception.HResult, exception.Message);
+                if (bCommit)
+                    throw;
+            }
+            finally
+            {
+                // Clearing the field lets the next BeginTransaction start clean without rolling
+                // back.
+                this._transaction?.Dispose();
+                this._transaction = null;
             }
         }
 
