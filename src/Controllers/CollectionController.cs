@@ -109,8 +109,7 @@ namespace recapweb.Controllers {
             {
                 // Check if the collection belongs to the customerInfo
                 ResultCode rc = collectionEngine.IsErrorCollectionCrud(input.CustomerId, input.Id, input.RecapIds, null);
-                // The customer named must be the one the bearer token was issued to
-                if (rc == ResultCode.V2_NoError && User.FindFirst("customerId")?.Value != input.CustomerId.ToString())
+                if (rc == ResultCode.V2_NoError && !IsTokenCustomer(input.CustomerId))
                 {
                     rc = ResultCode.ActionNotAllowed;
                 }

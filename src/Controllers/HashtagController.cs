@@ -270,8 +270,7 @@ namespace recapweb.Controllers
             {
                 log.InfoFormat("HashtagController::followHashtag: customerId:{0}, hashtagId {1}", hashtagCustomerInfo.customerId, hashtagCustomerInfo.hashtagId);
 
-                // The customer named must be the one the bearer token was issued to
-                if (User.FindFirst("customerId")?.Value != hashtagCustomerInfo.customerId.ToString())
+                if (!IsTokenCustomer(hashtagCustomerInfo.customerId))
                 {
                     ss.SetKoAction(ResultCode.ActionNotAllowed);
                     return ss;

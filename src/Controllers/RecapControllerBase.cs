@@ -19,6 +19,11 @@ namespace recapweb.Controllers
         }
 
         /// <summary>
+        /// Whether customerId is the customer the caller's bearer token was issued to.
+        /// </summary>
+        protected bool IsTokenCustomer(ulong customerId) => User.FindFirst("customerId")?.Value == customerId.ToString();
+
+        /// <summary>
         /// Runs the action: a result other than Success becomes a failed status with that code, an
         /// exception becomes GenericException.
         /// </summary>
