@@ -9,7 +9,6 @@ using HtmlAgilityPack;
 using recapweb.Models;
 using recapweb.Interfaces;
 using recapweb.Models.DataBase;
-using recapweb.Models.Config;
 
 
 namespace recapweb.Common
@@ -58,15 +57,14 @@ namespace recapweb.Common
             try
             {
                 string salt = "<HASH_SALT>";
-                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(salt);
+                byte[] bytes = Encoding.UTF8.GetBytes(salt);
                 // The iteration count and output length must never change, or newly computed
                 // hashes will no longer match stored ones.
                 var hash = KeyDerivation.Pbkdf2(str, bytes,
                         KeyDerivationPrf.HMACSHA1, 10000, 32);
-                var HashedB64 = Convert.ToBase64String(hash);
-                b64HashString = HashedB64;
+                b64HashString = Convert.ToBase64String(hash);
             }
-            catch (Exception exc)
+            catch (Exception)
             {
                 // Any failure yields an empty string instead of an exception, so callers must
                 // check for it.

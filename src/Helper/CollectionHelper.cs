@@ -55,7 +55,7 @@ namespace recapweb.Helper
         /// <summary>
         /// Passes straight through to the reader's GetNullableUlong.
         /// </summary>
-        public static ulong? GetNullableLong(IDataReader rd, string colName)
+        public static ulong? GetNullableUlong(IDataReader rd, string colName)
         {
             return rd.GetNullableUlong(colName);
         }

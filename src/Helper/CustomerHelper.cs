@@ -18,7 +18,7 @@ namespace recapweb.Helper
         /// </summary>
         public static Customer ConvertFrom(IDataReader reader)
         {
-            var newRow = new Customer()
+            return new Customer()
             {
                 account = reader.GetNullableString("account"),
                 customerId = reader.GetUlong("customerId"),
@@ -36,8 +36,6 @@ namespace recapweb.Helper
                 activationCode = reader.GetNullableString("registrationId"),
                 firstaccess = reader.GetInt32("firstaccess")
             };
-
-            return newRow;
         }
 
         /// <summary>
@@ -46,7 +44,7 @@ namespace recapweb.Helper
         /// </summary>
         public static CustomerBase ConvertBaseFrom(IDataReader reader)
         {
-            var newRow = new CustomerBase()
+            return new CustomerBase()
             {
                 account = reader.GetNullableString("account"),
                 customerId = reader.GetUlong("customerId"),
@@ -58,8 +56,6 @@ namespace recapweb.Helper
                 imageProfilo = reader.GetNullableString("imageProfilo"),
                 tokenDevice = reader.GetNullableString("tokenDevice")
             };
-
-            return newRow;
         }
 
         /// <summary>
@@ -98,18 +94,16 @@ namespace recapweb.Helper
         /// </summary>
         public static CustomerPreferiti ConvertCustomerPreferitiFrom(IDataReader reader)
         {
-            var newRow = new CustomerPreferiti()
+            return new CustomerPreferiti()
             {
                 customerId = reader.GetUlong("customerId"),
                 clipId = reader.GetUlong("recapId")
             };
-
-            return newRow;
         }
 
         public static CustomerInfoFollowed ConvertFromCustomerFollowed(IDataReader reader)
         {
-            var newRow = new CustomerInfoFollowed()
+            return new CustomerInfoFollowed()
             {
                 account = reader.GetNullableString("account"),
                 customerId = reader.GetUlong("customerId"),
@@ -125,13 +119,11 @@ namespace recapweb.Helper
                 Description = reader.GetNullableString("description"),
                 imageProfilo = reader.GetNullableString("imageProfilo"),
             };
-
-            return newRow;
         }
 
         public static CustomerInfoClipsFollowed ConvertFromCustomerInfoClipsFollowed(IDataReader reader)
         {
-            var newRow = new CustomerInfoClipsFollowed()
+            return new CustomerInfoClipsFollowed()
             {
                 account = reader.GetNullableString("account"),
                 customerId = reader.GetUlong("customerId"),
@@ -147,8 +139,6 @@ namespace recapweb.Helper
                 Description = HttpUtility.UrlDecode(reader.GetNullableString("description")),
                 imageProfilo = reader.GetNullableString("imageProfilo"),
             };
-
-            return newRow;
         }
 
         public static void LoadCustomerFollowedFile(IFileHelper fileHelper, CustomerInfoClipsFollowed customer, string webPath)
@@ -197,25 +187,21 @@ namespace recapweb.Helper
 
         public static CustomerPhone ConvertToCustomerPhoneFrom(IDataReader reader)
         {
-            var newRow = new CustomerPhone()
+            return new CustomerPhone()
             {
                 phoneId = reader.GetUlong("phoneId"),
                 phoneType = reader.GetChar("phoneType"),
                 phoneNumber = reader.GetNullableString("phoneNumber")
             };
-
-            return newRow;
         }
 
         public static CustomerMail ConvertToCustomerMailFrom(IDataReader reader)
         {
-            var newRow = new CustomerMail()
+            return new CustomerMail()
             {
                 mailId = reader.GetUlong("mailId"),
                 mail = reader.GetNullableString("mailAddress")
             };
-
-            return newRow;
         }
 
     }

@@ -12,13 +12,11 @@ namespace recapweb.Helper
         /// </summary>
         public static CustomerRole ConvertFrom(IDataReader reader)
         {
-            var newRow = new CustomerRole()
+            return new CustomerRole()
             {
                 roleId = reader.GetUlong("roleId"),
                 roleDescription = reader.GetNullableString("roleDescription"),
             };
-
-            return newRow;
         }
     }
 }

@@ -12,13 +12,11 @@ namespace recapweb.Helper
         /// </summary>
         public static Hashtag ConvertFrom(IDataReader reader)
         {
-            var newRow = new Hashtag()
+            return new Hashtag()
             {
                 hashtagId = reader.GetUlong("hashtagId"),
                 hashtagName = reader.GetNullableString("hashtagName"),
             };
-
-            return newRow;
         }
 
         /// <summary>
@@ -27,13 +25,11 @@ namespace recapweb.Helper
         /// </summary>
         public static HashtagInfoClipsFollowed ConvertFromHashtagInfoClip(IDataReader reader)
         {
-            var newRow = new HashtagInfoClipsFollowed()
+            return new HashtagInfoClipsFollowed()
             {
                 hashtagId = reader.GetUlong("hashtagId"),
                 hashtagName = reader.GetNullableString("hashtagName"),
             };
-
-            return newRow;
         }
     }
 }

@@ -96,7 +96,7 @@ namespace recapweb.Helper
             }); // Close Parallel.ForEach
         }
 
-        static public ulong? GetNullableLong(IDataReader rd, string colName)
+        static public ulong? GetNullableUlong(IDataReader rd, string colName)
         {
             return rd.GetNullableUlong(colName);
         }

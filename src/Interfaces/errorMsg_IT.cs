@@ -56,10 +56,6 @@ namespace recapweb.Interfaces
             {
                 return "";
             }
-            finally
-            {
-
-            }
 
         }
     }

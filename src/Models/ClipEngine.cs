@@ -1,6 +1,5 @@
 using MimeKit;
 using MySql.Data.MySqlClient;
-using recapweb.Api;
 using recapweb.Controllers;
 using recapweb.Helper;
 using recapweb.Interfaces;

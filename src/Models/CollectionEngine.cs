@@ -8,7 +8,6 @@ using recapweb.Helper;
 using recapweb.Interfaces;
 using recapweb.Models.DataBase;
 using recapweb.Notifications;
-using recapweb.Repository;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -9,20 +9,16 @@ using recapweb.Extensions;
 using recapweb.Helper;
 using recapweb.Interfaces;
 using recapweb.Models.DataBase;
-using recapweb.Models.RequestsModel;
-using recapweb.DaldevoElaborations;
 using static Google.Apis.Requests.RequestError;
 using System.Security.Cryptography;
 using recapweb.Controllers;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using recapweb.Models.DaldevoElaboration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using recapweb.Notifications;
 using static Google.Apis.Auth.OAuth2.Responses.TokenResponse;
-using recapweb.Models.Thumbnail;
 using Microsoft.AspNetCore.Hosting;
 
 namespace recapweb.Models

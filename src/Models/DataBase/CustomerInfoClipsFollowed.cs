@@ -1,5 +1,4 @@
 using recapweb.Interfaces;
-using static recapweb.Utility.DBUtility;
 
 namespace recapweb.Models.DataBase
 {

@@ -1,5 +1,3 @@
-using static recapweb.Utility.DBUtility;
-
 namespace recapweb.Models.DataBase
 {
     /// <summary>

@@ -12,10 +12,9 @@ namespace recapweb.Models.DataBase
         protected IConnectionStringManager ConnectionStringManager { get; private set; }
 
         private Interfaces.ILoggerManager log = null;
-        private string _connectionString;
 
         /// <summary>
-        /// connectionString goes only to the manager; the _connectionString field is never set.
+        /// connectionString goes only to the manager.
         /// </summary>
         public RecapwebDBEngine(string connectionString, Interfaces.ILoggerManager logger, IConnectionStringManager connectionStringManager)
         {
@@ -90,7 +89,6 @@ namespace recapweb.Models.DataBase
         {
             try
             {
-                Interfaces.ResultCode returnCode = Interfaces.ResultCode.Success;
                 log.InfoFormat("RecapwebDBEngine::ExecuteCommand: SQL: {0}", sql);
 
                 using (MySqlCommand sqlCom = ConnectionStringManager.GetCommand(sql))
@@ -108,7 +106,7 @@ namespace recapweb.Models.DataBase
 
                     log.InfoFormat("RecapwebDBEngine::::ExecuteCommand: affected rows {0}.", affectedRows);
 
-                    return returnCode;
+                    return Interfaces.ResultCode.Success;
                 }
             }
             catch (Exception ex)

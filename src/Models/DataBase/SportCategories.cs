@@ -18,13 +18,11 @@ namespace recapweb.Models.DataBase
         /// </summary>
         public static SportCategories ConvertFrom(System.Data.IDataReader reader)
         {
-            SportCategories ret = new()
+            return new SportCategories()
             {
                 categoryId = reader.GetUlong("categoryId"),
                 categoryDescription = reader.GetNullableString("categoryDescription")
             };
-
-            return ret;
         }
     }
 }
