@@ -397,19 +397,19 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             log.InfoFormat("ClipEngine::OrderClip invoked for recap {0}", recapid);
             // legge gli zorder attuali per i filmati del recap e li riclassifica in modo da non avere buchi
             string query = "SELECT clipId, zorder FROM clips WHERE recapId = @recapid ORDER BY zorder";
-            List<ClipZorder> clipZordelList = new List<ClipZorder>();
+            List<ClipZorder> clipZorderList = new List<ClipZorder>();
             using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@recapid", recapid)))
             {
                 while (rdr.Read())
                 {
-                    clipZordelList.Add(new ClipZorder { clipId = Convert.ToUInt64(rdr["clipId"]), zorder = Convert.ToInt32(rdr["zorder"]) });
+                    clipZorderList.Add(new ClipZorder { clipId = Convert.ToUInt64(rdr["clipId"]), zorder = Convert.ToInt32(rdr["zorder"]) });
                 }
                 rdr.Close();
             }
             query = "UPDATE clips SET zorder = @zorder WHERE recapId = @recapId AND clipId = @clipId";
             int current = 0;
             List<MySqlParameter> mysqlParamList = new List<MySqlParameter>();
-            foreach (var clip in clipZordelList)
+            foreach (var clip in clipZorderList)
             {
                 mysqlParamList.Clear();
                 mysqlParamList.Add(new MySqlParameter("@zorder", current));
@@ -497,7 +497,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             // COUNT(*) comes back as a long from MySQL, so it is read as long? and then cast.
             ulong? resultCount = (ulong?)ExecuteScalar<long?>(query, mysqlParamList.ToArray());
 
-            if (resultCount != null && (ulong)resultCount > 0)
+            if (resultCount != null && resultCount > 0)
             {
                 log.InfoFormat("SaveClipHashtag clipId: {0}, hashtagId: {1} " + inClipHashtag.clipId, inClipHashtag.hashtagId + " gia presente nel Data Base");
                 return ResultCode.Success;
@@ -659,8 +659,6 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
                     WHERE clipId = @clipId
                 ";
 
-            StringBuilder builder = new StringBuilder();
-            builder.Append(query);
             List<MySqlParameter> mysqlParamList = new List<MySqlParameter>();
             mysqlParamList.Add(new MySqlParameter("@clipId", inData.clipId));
             mysqlParamList.Add(new MySqlParameter("@clipCategory", inData.clipCategory));
@@ -674,9 +672,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             // Only the tag is encoded conditionally. An empty tag is stored as "" directly.
             mysqlParamList.Add(new MySqlParameter("@clipTag", arSplitClipTags.Length == 1 ? "" : HttpUtility.UrlEncode(arSplitClipTags[1])));
 
-            ResultCode result = ExecuteCommand(builder.ToString(), mysqlParamList.ToArray());
-
-            return result;
+            return ExecuteCommand(query, mysqlParamList.ToArray());
         }
         catch (Exception ex)
         {
@@ -1008,7 +1004,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
     {
         // la logica di copia è molto più semplice e prevede l'inserimento dei dati della clip di partenza nel recuap di arrivo
         // query di insert complessa ma semplifica tutto e non vanno gestiti i nuovi id
-        ulong oldrecaid = input.clipId;
+        ulong sourceClipId = input.clipId;
         ulong newrecapid = input.recapId;
         ulong newcustomerid = input.customerId;
         try
@@ -1018,7 +1014,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             List<MySqlParameter> mysqlParamList = new List<MySqlParameter>();
             string query = "SELECT zorder FROM clips WHERE recapId = @recapid AND clipId = @clipId";
             mysqlParamList.Add(new MySqlParameter("@recapid", newrecapid));
-            mysqlParamList.Add(new MySqlParameter("@clipId", oldrecaid));
+            mysqlParamList.Add(new MySqlParameter("@clipId", sourceClipId));
             using (MySqlDataReader rdr = GetDataFor(query, mysqlParamList.ToArray()))
             {
                 if (rdr.Read())
@@ -1063,7 +1059,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
                     query = "SELECT MAX(zorder) FROM clips WHERE recapId = @recapid";
                     mysqlParamList.Clear();
                     mysqlParamList.Add(new MySqlParameter("@recapid", newrecapid));
-                    using (MySqlDataReader rdr = GetDataFor(query.ToString(), mysqlParamList.ToArray()))
+                    using (MySqlDataReader rdr = GetDataFor(query, mysqlParamList.ToArray()))
                     {
                         if (rdr.Read() && !rdr.IsDBNull(0))
                         {
@@ -1078,13 +1074,13 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
                 "(clipId, recapId, customerId, clipIdOwner, clipCategory, clipType, uploadTime, creationTime," +
                 " clipReferrer, status, clipTitle, clipDescription, clipFile, clipPreviewImg, team1, team2, logoTeam1, logoTeam2, eventName," +
                 " logoEvent, score, minutesOfTheMatch, duration, resolution, frameRate, bitRate, device, geoLocation, zorder, clipTeam, clipTag)  " +
-                "SELECT " + oldrecaid.ToString() + "," + newrecapid.ToString() + "," + newcustomerid.ToString() + ", recapId, clipCategory, clipType, uploadTime, creationTime, clipReferrer, status, clipTitle, clipDescription, clipFile, clipPreviewImg,team1,team2,logoTeam1,logoTeam2,eventName,logoEvent,score,minutesOfTheMatch,duration,resolution,frameRate,bitRate,device,geoLocation, " + newOrder.ToString() + " ,clipTeam ,clipTag FROM clips WHERE clipId = " + oldrecaid.ToString() + " AND clipIdOwner is NULL"; //AND clipIdOwner is NULL - copy ONLY full owned clip not alrady copied one
+                "SELECT " + sourceClipId.ToString() + "," + newrecapid.ToString() + "," + newcustomerid.ToString() + ", recapId, clipCategory, clipType, uploadTime, creationTime, clipReferrer, status, clipTitle, clipDescription, clipFile, clipPreviewImg,team1,team2,logoTeam1,logoTeam2,eventName,logoEvent,score,minutesOfTheMatch,duration,resolution,frameRate,bitRate,device,geoLocation, " + newOrder.ToString() + " ,clipTeam ,clipTag FROM clips WHERE clipId = " + sourceClipId.ToString() + " AND clipIdOwner is NULL"; //AND clipIdOwner is NULL - copy ONLY full owned clip not alrady copied one
 
-            ResultCode resultCode = ExecuteCommand(queryString.ToString()); //write copied clip
+            ResultCode resultCode = ExecuteCommand(queryString); //write copied clip
 
             if (resultCode != ResultCode.Success)
             {
-                log.WarnFormat("ClipEngine::CopyClip2 failed to add clip {0} to recap {1}, customer {2}", oldrecaid, newrecapid, newcustomerid);
+                log.WarnFormat("ClipEngine::CopyClip2 failed to add clip {0} to recap {1}, customer {2}", sourceClipId, newrecapid, newcustomerid);
                 return 0;
             }
 
@@ -1115,7 +1111,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
                 SetClipCount(newrecapid);
             }
 
-            return oldrecaid;
+            return sourceClipId;
         }
         catch (Exception ex)
         {
@@ -1133,7 +1129,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
     {
         // la logica di copia è molto più semplice e prevede l'inserimento dei dati della clip di partenza nel recuap di arrivo
         // query di insert complessa ma semplifica tutto e non vanno gestiti i nuovi id
-        ulong oldrecaid = input.clipId;
+        ulong sourceClipId = input.clipId;
         ulong newrecapid = input.recapId;
         ulong newcustomerid = input.customerId;
         try
@@ -1141,7 +1137,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             // recuepro il recapId in cui è presente la clip per capire se è già stata copiata o meno
             string query = "SELECT clipIdOwner FROM clips WHERE clipId = @clip";
             ulong ownerRecap = 0;
-            using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@clip", oldrecaid)))
+            using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@clip", sourceClipId)))
             {
                 if (rdr.HasRows)
                 {
@@ -1152,12 +1148,12 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
                     }
                     else
                     {
-                        ownerRecap = oldrecaid; // la clip non è stata mai copiata
+                        ownerRecap = sourceClipId; // la clip non è stata mai copiata
                     }
                 }
                 else
                 {
-                    ownerRecap = oldrecaid; // la clip non è stata mai copiata
+                    ownerRecap = sourceClipId; // la clip non è stata mai copiata
                 }
                 rdr.Close();
             }
@@ -1169,7 +1165,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             mysqlParamList.Add(new MySqlParameter("@recapid", newrecapid));
             // MAX over an empty recap gives NULL, so the copy gets 0. Otherwise it gets the
             // maximum plus 1: a maximum of 6 gives 7.
-            int? value = ExecuteScalar<int?>(query.ToString(), mysqlParamList.ToArray());
+            int? value = ExecuteScalar<int?>(query, mysqlParamList.ToArray());
             if (value.HasValue)
             {
                 order = value.Value + 1;
@@ -1180,7 +1176,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
                 "(recapId, customerId, clipIdOwner, clipCategory, clipType, uploadTime, creationTime," +
                 " clipReferrer, status, clipTitle, clipDescription, clipFile, clipPreviewImg, team1, team2, logoTeam1, logoTeam2, eventName," +
                 " logoEvent, score, minutesOfTheMatch, duration, resolution, frameRate, bitRate, device, geoLocation, zorder, clipTeam, clipTag)  " +
-                "SELECT " + newrecapid.ToString() + "," + newcustomerid.ToString() + "," + ownerRecap.ToString() + ", clipCategory, clipType, uploadTime, creationTime, clipReferrer, status, clipTitle, clipDescription, clipFile, clipPreviewImg,team1,team2,logoTeam1,logoTeam2,eventName,logoEvent,score,minutesOfTheMatch,duration,resolution,frameRate,bitRate,device,geoLocation, " + order.ToString() + ", clipTeam, clipTag FROM clips WHERE clipId = " + oldrecaid.ToString();
+                "SELECT " + newrecapid.ToString() + "," + newcustomerid.ToString() + "," + ownerRecap.ToString() + ", clipCategory, clipType, uploadTime, creationTime, clipReferrer, status, clipTitle, clipDescription, clipFile, clipPreviewImg,team1,team2,logoTeam1,logoTeam2,eventName,logoEvent,score,minutesOfTheMatch,duration,resolution,frameRate,bitRate,device,geoLocation, " + order.ToString() + ", clipTeam, clipTag FROM clips WHERE clipId = " + sourceClipId.ToString();
             //Copy clip data
 
             ResultCode resultCode = ExecuteCommand(queryString); //write copied clip
@@ -1255,8 +1251,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
         {
             log.InfoFormat("ClipEngine::CreateMergedClip clip {0}, recap {1}", imc.clipId, imc.recapId);
 
-            ulong ownerRecap = 0;
-            ulong? newOrder = null;
+            ulong recapCustomerId = 0;
             string audioFile = "";
 
             if (imc.overwrite == 1)
@@ -1288,7 +1283,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             {
                 if (rdr.Read())
                 {
-                    ownerRecap = Convert.ToUInt64(rdr["customerId"]);
+                    recapCustomerId = Convert.ToUInt64(rdr["customerId"]);
                 }
                 rdr.Close();
             }
@@ -1301,7 +1296,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             query = "SELECT COUNT(clipId) from clips where recapId = @recapid";
             List<MySqlParameter> mysqlParamList = new List<MySqlParameter>();
             mysqlParamList.Add(new MySqlParameter("@recapid", imc.recapId));
-            using (MySqlDataReader rdr = GetDataFor(query.ToString(), mysqlParamList.ToArray()))
+            using (MySqlDataReader rdr = GetDataFor(query, mysqlParamList.ToArray()))
             {
                 if (rdr.Read() && !rdr.IsDBNull(0))
                 {
@@ -1322,7 +1317,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             stringBuilder.Append("INSERT INTO clips(clipId, recapId, customerId, clipCategory, clipType, clipReferrer, status, ");
             stringBuilder.Append("clipTitle, clipDescription, clipFile, clipPreviewImg, team1, team2, logoTeam1, logoTeam2, eventName, logoEvent, score, minutesOfTheMatch, ");
             stringBuilder.Append("duration, resolution, frameRate, bitRate, device, geoLocation, zorder, clipTeam, clipTag) ");
-            stringBuilder.Append("SELECT " + newId.ToString() + "," + imc.recapId.ToString() + "," + ownerRecap.ToString() + ", clipCategory, clipType, ");
+            stringBuilder.Append("SELECT " + newId.ToString() + "," + imc.recapId.ToString() + "," + recapCustomerId.ToString() + ", clipCategory, clipType, ");
             stringBuilder.Append(" clipReferrer, status, clipTitle, clipDescription, clipFile, clipPreviewImg,team1,team2,logoTeam1,logoTeam2,eventName,logoEvent,");
             stringBuilder.Append(" score,minutesOfTheMatch,duration,resolution,frameRate,bitRate,device,geoLocation,");
             // Only original clips are used as the source. If clipId is a copy, nothing is
@@ -1438,7 +1433,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
         try
         {
             string query = "SELECT count(*) rowsCount FROM clips where customerId = @customerId";
-            log.InfoFormat("ClipEngine::CustomerCount, query: {0}", query.ToString());
+            log.InfoFormat("ClipEngine::CustomerCount, query: {0}", query);
 
             using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@customerId", customerId)))
             {
@@ -1476,8 +1471,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
                 return output;
             }
 
-            Clip clip = clipOutput.Data;
-            output.Data.Model = clip;
+            output.Data.Model = clipOutput.Data;
         }
         catch (Exception ex)
         {
@@ -1503,7 +1497,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             List<MySqlParameter> mysqlParamList = new List<MySqlParameter>();
             mysqlParamList.Add(new MySqlParameter("@clipId", clipId));
             mysqlParamList.Add(new MySqlParameter("@recapId", recapid));
-            using (MySqlDataReader rdr = GetDataFor(query.ToString(), mysqlParamList.ToArray()))
+            using (MySqlDataReader rdr = GetDataFor(query, mysqlParamList.ToArray()))
             {
                 if (rdr.Read())
                 {
@@ -1569,7 +1563,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
         {
             log.InfoFormat("GetClipFavorite customerId: {0}", customerId);
             string query = "SELECT cl.* FROM clips cl join customerlikes cs on cl.clipId = cs.clipId where cs.customerId = @customerId AND cl.clipIdOwner IS NULL ORDER BY cl.creationTime";
-            using (MySqlDataReader rdr = GetDataFor(query.ToString(), new MySqlParameter("@customerId", customerId)))
+            using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@customerId", customerId)))
             {
                 while (rdr.Read())
                 {
@@ -1600,7 +1594,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             log.InfoFormat("ClipEngine::GetClipFollowed customerId: {0}", customerId);
             string query = "SELECT cl.* FROM clips cl inner join customersubscriptions cs on cl.customerId = cs.followedCustomerId where cs.customerId = @customerId"
                            + "  ORDER BY cl.creationTime";
-            using (MySqlDataReader rdr = GetDataFor(query.ToString(), new MySqlParameter("@customerId", customerId)))
+            using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@customerId", customerId)))
             {
                 while (rdr.Read())
                 {
@@ -1667,11 +1661,11 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
     }
 
     /// <summary>
-    /// The value is a duration stored in the duration column, despite the parameter name.
+    /// The value is stored in the duration column.
     /// </summary>
-    internal ResultCode UpdateClipDuration(ulong clipId, double logoEvent)
+    internal ResultCode UpdateClipDuration(ulong clipId, double duration)
     {
-        return UpdateDoubleField(clipId, "duration", logoEvent);
+        return UpdateDoubleField(clipId, "duration", duration);
     }
 
     /// <summary>
@@ -1805,7 +1799,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
         try
         {
             string query = "SELECT * FROM clips WHERE clipId = @clipId  ORDER BY clips.creationTime Limit 1;";
-            using (MySqlDataReader rdr = GetDataFor(query.ToString(), new MySqlParameter("@clipId", clipId)))
+            using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@clipId", clipId)))
             {
                 if (rdr.Read())
                 {
@@ -1835,11 +1829,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
         try
         {
             string query = $@" SELECT clipId FROM recap.clips Order By clipId desc Limit 1;";
-            List<MySqlParameter> mysqlParamList = new List<MySqlParameter>();
-
-
-
-            return ExecuteScalar<long>(query, mysqlParamList.ToArray());
+            return ExecuteScalar<long>(query);
         }
         catch (Exception ex)
         {
@@ -2061,13 +2051,13 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
     /// Recomputes clipCount from the actual rows, so it is correct whatever happened before. Copies
     /// inside the recap are included in the count.
     /// </summary>
-    public ResultCode SetClipCount(ulong recapiId)
+    public ResultCode SetClipCount(ulong recapId)
     {
         try
         {
             StringBuilder query = new StringBuilder();
             query.Append("UPDATE recaps r SET r.clipCount = (SELECT count(c.clipId) FROM clips c WHERE c.recapId = r.recapId) WHERE r.recapId = @recapId");
-            if (ExecuteCommand(query.ToString(), new MySqlParameter("@recapId", recapiId)) != ResultCode.Success)
+            if (ExecuteCommand(query.ToString(), new MySqlParameter("@recapId", recapId)) != ResultCode.Success)
             {
                 log.Warn("ClipEngine::SetClipCount failed to update recap");
                 return ResultCode.OperationFailed;
@@ -2095,7 +2085,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
             // A GUID file name keeps concurrent builds from writing to the same list.
             string clipListFile = System.IO.Path.Combine(tempFolder, Guid.NewGuid().ToString("N") + ".txt");
 
-            using (MySqlDataReader rdr = GetDataFor(query.ToString(), new MySqlParameter("@recapid", recapid)))
+            using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@recapid", recapid)))
             {
                 using (var stw = new StreamWriter(clipListFile))
                 {
@@ -2138,7 +2128,7 @@ public class ClipEngine : RecapwebDBEngine, IClipEngine
         {
             log.InfoFormat("ClipEngine::GetClipOwnerCustomer customerId: {0}", customerId);
             string query = @"SELECT DISTINCT customerdevice.tokenDevice, customermailaddress.mailAddress FROM clips INNER JOIN customer ON customer.customerid = clips.customerid INNER JOIN customerdevice ON customerdevice.customerid = customer.customerid LEFT JOIN customermailaddress ON customermailaddress.customerid = clips.customerid WHERE (clips.clipId, clips.clipidowner) IN (SELECT clips2.clipId, clips2.recapid FROM clips clips2 WHERE clips2.customerid = @customerId) AND clips.customerid <> @customerId";
-            using (MySqlDataReader rdr = GetDataFor(query.ToString(), new MySqlParameter("@customerId", customerId)))
+            using (MySqlDataReader rdr = GetDataFor(query, new MySqlParameter("@customerId", customerId)))
             {
                 while (rdr.Read())
                 {

@@ -121,7 +121,7 @@ namespace recapweb.Models
             {
                 // The row is converted only after Read returns true, so a missing collection never
                 // reaches ConvertFrom.
-                var ret = reader.Read() == true && CollectionHelper.ConvertFrom(reader).CustomerId == customerId;
+                var ret = reader.Read() && CollectionHelper.ConvertFrom(reader).CustomerId == customerId;
                 reader.Close();
                 return ret;
             }
@@ -191,27 +191,27 @@ namespace recapweb.Models
             // is logged and reported.
             if (recapIds != null)
             {
-                foreach (var x in recapIds)
+                foreach (var recapId in recapIds)
                 {
-                    if (!IsExistRecap(x))
+                    if (!IsExistRecap(recapId))
                     {
-                        log.InfoFormat("CollectionEngine::IsErrorCollectionCrud Not found Recap {0}", x);
+                        log.InfoFormat("CollectionEngine::IsErrorCollectionCrud Not found Recap {0}", recapId);
                         ret = ResultCode.RecapNotFound;
                         break;
                     }
                     // The link check fails when the link state equals the direction: adding an
                     // already linked recap (true == true) or removing an unlinked one (false ==
                     // false).
-                    if (collectionId is not null && isAddRecapId != null && IsExistCollectionAndRecap((ulong)collectionId, x) == (bool)isAddRecapId)
+                    if (collectionId is not null && isAddRecapId != null && IsExistCollectionAndRecap((ulong)collectionId, recapId) == (bool)isAddRecapId)
                     {
                         if (isAddRecapId == true)
                         {
-                            log.InfoFormat("CollectionEngine::IsErrorCollectionCrud Recap {0} associated whit Collection {1}", x, collectionId);
+                            log.InfoFormat("CollectionEngine::IsErrorCollectionCrud Recap {0} associated whit Collection {1}", recapId, collectionId);
                             ret = ResultCode.CollectionRecapAlreadyExist;
                         }
                         else
                         {
-                            log.InfoFormat("CollectionEngine::IsErrorCollectionCrud Recap {0} not associated whit Collection {1}", x, collectionId);
+                            log.InfoFormat("CollectionEngine::IsErrorCollectionCrud Recap {0} not associated whit Collection {1}", recapId, collectionId);
                             ret = ResultCode.CollectionRecapNotFound;
                         }
                         break;
@@ -234,10 +234,10 @@ namespace recapweb.Models
                 log.InfoFormat("CollectionEngine::SaveCollectionFile collection: {0}", item.Id);
                 if (!String.IsNullOrEmpty(item.Cover))
                 {
-                    var files = fileHelper.SaveImage(item.Cover, "CollectionFileImg", item.Id.ToString());
-                    if (!String.IsNullOrWhiteSpace(files))
+                    var coverFile = fileHelper.SaveImage(item.Cover, "CollectionFileImg", item.Id.ToString());
+                    if (!String.IsNullOrWhiteSpace(coverFile))
                     {
-                        return UpdateCollectionCover(item.Id, files);
+                        return UpdateCollectionCover(item.Id, coverFile);
 
                     }
                 }
@@ -302,11 +302,11 @@ namespace recapweb.Models
                 }
 
                 ulong collectionId = 0;
-                using (UtilityEngine utilyEngine = GetUtilityEngine())
+                using (UtilityEngine utilityEngine = GetUtilityEngine())
                 {
                     // A sequence value of 0 means no id was obtained, so creation stops before any
                     // row changes.
-                    collectionId = utilyEngine.GetSequence(2);
+                    collectionId = utilityEngine.GetSequence((ulong)SequenceId.Collection);
                 }
                 if (collectionId == 0)
                 {
@@ -339,11 +339,11 @@ namespace recapweb.Models
                     ret.ss.SetOperationFailed();
                     return ret;
                 }
-                using (UtilityEngine utilyEngine = GetUtilityEngine())
+                using (UtilityEngine utilityEngine = GetUtilityEngine())
                 {
                     // The sequence is advanced only after the insert succeeds, so a failed insert
                     // does not use up the id.
-                    utilyEngine.UpdateSequence(2, collectionId);
+                    utilityEngine.UpdateSequence((ulong)SequenceId.Collection, collectionId);
                 }
                 if (collectionId < 1)
                 {
@@ -351,7 +351,7 @@ namespace recapweb.Models
                     ret.ss.SetOperationFailed();
                     return ret;
                 }
-                bool response = false;
+                bool linkFailed = false;
                 foreach (var recapid in input.RecapIds)
                 {
                     if (AddRecapToCollection(new CollectionAddDeleteRecap()
@@ -361,12 +361,12 @@ namespace recapweb.Models
                         RecapId = recapid
                     }) != ResultCode.Success)
                     {
-                        response = true;
+                        linkFailed = true;
                         break;
                     }
                 }
 
-                if (response)
+                if (linkFailed)
                 {
                     ret.collectionId = collectionId;
                     ret.ss.SetOperationFailed();
@@ -562,7 +562,7 @@ namespace recapweb.Models
             ret.Data.entities = new List<Collection>();
             try
             {
-                using (RecapEngine rc = GetRecapEngine())
+                using (RecapEngine recapEngine = GetRecapEngine())
                 {
                     StringBuilder sql = new StringBuilder();
                     List<MySqlParameter> param = new List<MySqlParameter>();
@@ -631,7 +631,7 @@ namespace recapweb.Models
                         {
                             // A recap that GetById cannot load becomes whatever Data that call
                             // returns, possibly null.
-                            collection.Recaps[i] = rc.GetById(collection.Recaps[i].recapId).Data;
+                            collection.Recaps[i] = recapEngine.GetById(collection.Recaps[i].recapId).Data;
                         }
                     });
                 }

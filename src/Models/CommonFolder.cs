@@ -7,7 +7,7 @@ namespace recapweb.Models
     public static class CommonFolder
     {
         public const string RecapImgFolder = "RecapFileImg";
-        public const string CustomerImgForlder = "CustomerFileImg";
+        public const string CustomerImgFolder = "CustomerFileImg";
         public const string RecapClipFolder = "RecapClipFile";
         public const string RecapClipLogoFolder = "RecapClipLogoFile";
         public const string BannerFolder = "BannerFile";

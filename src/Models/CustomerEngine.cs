@@ -111,7 +111,7 @@ namespace recapweb.Models
                 var param = new List<MySqlParameter>();
                 param.Add(new MySqlParameter("@customerId", customerId));
 
-                using (var reader = GetDataFor(query.ToString(), param.ToArray()))
+                using (var reader = GetDataFor(query, param.ToArray()))
                 {
                     if (reader.Read())
                     {
@@ -148,7 +148,7 @@ namespace recapweb.Models
                 var param = new List<MySqlParameter>();
                 param.Add(new MySqlParameter("@account", mail));
 
-                using (var reader = GetDataFor(query.ToString(), param.ToArray()))
+                using (var reader = GetDataFor(query, param.ToArray()))
                 {
                     if (reader.Read())
                     {
@@ -160,7 +160,7 @@ namespace recapweb.Models
 
                 query = $" select * from customer where customerId = @customerId";
 
-                using (var reader = GetDataFor(query.ToString(),
+                using (var reader = GetDataFor(query,
                    new MySqlParameter("@customerId", customerId)))
                 {
                     log.Info("CustomerEngine::GetCustomerByMail Esecuzione reader ");
@@ -205,7 +205,7 @@ namespace recapweb.Models
                 // has leading or trailing spaces.
                 query += $"WHERE TRIM(account) = TRIM(@account)";
 
-                using (var reader = GetDataFor(query.ToString(),
+                using (var reader = GetDataFor(query,
                     new MySqlParameter("@account", account)))
                 {
                     log.Info("Esecuzione reader ");
@@ -277,7 +277,7 @@ namespace recapweb.Models
             var query = $" SELECT mailAddress FROM customermailaddress ";
             query += $"WHERE customerId = @customerId";
 
-            using (var reader = GetDataFor(query.ToString(),
+            using (var reader = GetDataFor(query,
                 new MySqlParameter("@customerId", customerId)))
             {
                 if (reader.Read())
@@ -399,7 +399,7 @@ namespace recapweb.Models
             var result = new CustomerRegistrationResult();
             try
             {
-                result.result = 0;
+                result.result = (ulong)ResultCode.Success;
 
                 log.InfoFormat("CustomerEngine::CustomerRegistration invoked");
 
@@ -427,16 +427,16 @@ namespace recapweb.Models
                 param.Add(new MySqlParameter("@dateRegistration", DateTime.Now));
 
                 // Every insert of the registration runs in one transaction. Each failure path
-                // calls Commit(false) and returns 11, so a half-registered customer is never left
+                // calls Commit(false) and returns RegistrationFailed, so a half-registered customer is never left
                 // behind.
                 ConnectionStringManager.BeginTransaction();
 
-                if ((ResultCode)ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
+                if (ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
                 {
                     //non è riuscito ad inserire il record, stop inserimento
                     ConnectionStringManager.Commit(false);
                     log.WarnFormat("CustomerEngine::CustomerRegistration failed to register account {0}", inData.account);
-                    result.result = 11;
+                    result.result = (ulong)ResultCode.RegistrationFailed;
                     return result;
                 }
 
@@ -467,12 +467,12 @@ namespace recapweb.Models
                 sql.Append(")");
                 param.Add(new MySqlParameter("@customerId", result.customerId));
 
-                if ((ResultCode)ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
+                if (ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
                 {
                     //non è riuscito ad inserire il record, stop inserimento
                     ConnectionStringManager.Commit(false);
                     log.WarnFormat("CustomerEngine::CustomerRegistration failed to register customercategory {0}", inData.account);
-                    result.result = 11;
+                    result.result = (ulong)ResultCode.RegistrationFailed;
                     return result;
                 }
 
@@ -493,12 +493,12 @@ namespace recapweb.Models
                     param.Add(new MySqlParameter("@zipCode", addresses.zip));
                     param.Add(new MySqlParameter("@country", addresses.country));
 
-                    if ((ResultCode)ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
+                    if (ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
                     {
                         //non è riuscito ad inserire il record, stop inserimento
                         ConnectionStringManager.Commit(false);
                         log.WarnFormat("CustomerEngine::CustomerRegistration failed to register address {0}", inData.account);
-                        result.result = 11;
+                        result.result = (ulong)ResultCode.RegistrationFailed;
                         return result;
                     }
                 }
@@ -516,12 +516,12 @@ namespace recapweb.Models
                     param.Add(new MySqlParameter("@customerId", result.customerId));
                     param.Add(new MySqlParameter("@mailAddress", mail));
 
-                    if ((ResultCode)ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
+                    if (ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
                     {
                         //non è riuscito ad inserire il record, stop inserimento
                         ConnectionStringManager.Commit(false);
                         log.WarnFormat("CustomerEngine::CustomerRegistration failed saving mail address {0}", inData.account);
-                        result.result = 11;
+                        result.result = (ulong)ResultCode.RegistrationFailed;
                         return result;
                     }
                 }
@@ -540,12 +540,12 @@ namespace recapweb.Models
                     param.Add(new MySqlParameter("@phoneType", phonenumber.type));
                     param.Add(new MySqlParameter("@phoneNumber", phonenumber.number));
 
-                    if ((ResultCode)ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
+                    if (ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
                     {
                         //non è riuscito ad inserire il record, stop inserimento
                         ConnectionStringManager.Commit(false);
                         log.WarnFormat("CustomerEngine::CustomerRegistration failed saving phone numbers {0}", inData.account);
-                        result.result = 11;
+                        result.result = (ulong)ResultCode.RegistrationFailed;
                         return result;
                     }
                 }
@@ -561,17 +561,17 @@ namespace recapweb.Models
                 // the whole registration is rolled back.
                 param.Add(new MySqlParameter("@followedCustomerId", 266));
 
-                if ((ResultCode)ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
+                if (ExecuteCommand(sql.ToString(), param.ToArray()) != ResultCode.Success)
                 {
                     //non è riuscito ad inserire il record, stop inserimento
                     ConnectionStringManager.Commit(false);
                     log.WarnFormat("CustomerEngine::CustomerRegistration failed saving customersubscriptions(followd: 266) {0}", inData.account);
-                    result.result = 11;
+                    result.result = (ulong)ResultCode.RegistrationFailed;
                     return result;
                 }
 
                 // The commit happens before the mail is sent, so a mail failure cannot undo the
-                // registration. An exception after this point still sets result 19, even though
+                // registration. An exception after this point still sets GenericException, even though
                 // the rows are already saved; one before it rolls the registration back.
                 ConnectionStringManager.Commit(true);
 
@@ -583,7 +583,7 @@ namespace recapweb.Models
                 if (!inData.external)
                 {
                     // The confirmation goes to the first address only. An empty mail list throws
-                    // here and ends up as result 19.
+                    // here and ends up as GenericException.
                     MailHelper.SendMail(log, _smtpSettings, inData.mail[0], string.Format(MailTemplateMessage.RegistrationConfirmationMessage, inData.account, confirmURL), MailTemplateMessage.RegistrationConfirmationSubject);
                 }
             }
@@ -591,7 +591,7 @@ namespace recapweb.Models
             {
                 log.ErrorFormat("CustomerEngine::CustomerRegistration user: {0}, HR: {1}, Msg: {2}", inData.account, e.HResult, e.Message);
                 ConnectionStringManager.Commit(false);
-                result.result = 19;
+                result.result = (ulong)ResultCode.GenericException;
             }
 
             return result;
@@ -1028,7 +1028,7 @@ namespace recapweb.Models
                 log.InfoFormat("CustomerEngine::UpdateCustomerData invoked customer: {0}", customer.customerId);
 
                 //Primo update anagrafica cliente
-                if ((ResultCode)UpdateCustomer(customer) != ResultCode.Success)
+                if (UpdateCustomer(customer) != ResultCode.Success)
                 {
                     log.WarnFormat("CustomerEngine::UpdateCustomerData UPDATE customer: {0} failed", customer.customerId);
                     
@@ -1048,14 +1048,14 @@ namespace recapweb.Models
                     if (sqlResult > 0)
                     {
                         address.addressId = ulong.Parse(sqlResult.ToString());
-                        if ((ResultCode)UpdateCustomerAddress(address) != ResultCode.Success)
+                        if (UpdateCustomerAddress(address) != ResultCode.Success)
                         {
                             return ResultCode.BadAddress;
                         }
                     }
                     else
                     {
-                        if ((ResultCode)InsertCustomerAddress(customer.customerId, address) != ResultCode.Success)
+                        if (InsertCustomerAddress(customer.customerId, address) != ResultCode.Success)
                         {
                             return ResultCode.BadAddress;
                         }
@@ -1071,7 +1071,7 @@ namespace recapweb.Models
                     var mail = customer.Mail;
                     if (sqlResult > 0)
                     {
-                        if ((ResultCode)UpdateMailAddress(ulong.Parse(sqlResult.ToString()), mail.mail) != ResultCode.Success)
+                        if (UpdateMailAddress(ulong.Parse(sqlResult.ToString()), mail.mail) != ResultCode.Success)
                         {
                             log.WarnFormat("CustomerEngine::UpdateCustomerData failed to update mail address. Customer: {0}", customer.customerId);
                             return ResultCode.BadMail;
@@ -1079,7 +1079,7 @@ namespace recapweb.Models
                     }
                     else
                     {
-                        if ((ResultCode)InsertMailAddress(customer.customerId, mail) != ResultCode.Success)
+                        if (InsertMailAddress(customer.customerId, mail) != ResultCode.Success)
                         {
                             log.WarnFormat("CustomerEngine::UpdateCustomerData failed to insert mail address. Customer: {0}", customer.customerId);
 
@@ -1104,19 +1104,18 @@ namespace recapweb.Models
                     {
                         log.InfoFormat("CustomerEngine::UpdateCustomerData add new phone number: {0}", phone);
 
-                        if ((ResultCode)InsertPhoneNumber(customer.customerId, phone) != ResultCode.Success)
+                        if (InsertPhoneNumber(customer.customerId, phone) != ResultCode.Success)
                         {
                             return ResultCode.BadPhoneNumber;
                         }
                     }
                     else
                     {
-                        var phoneUpd = phone;
-                        phoneUpd.phoneId = ulong.Parse(sqlResult.Value.ToString());
+                        phone.phoneId = ulong.Parse(sqlResult.Value.ToString());
 
                         log.InfoFormat("CustomerEngine::UpdateCustomerData update new phone number: {0}", phone);
                         // The phone update's result is returned as the method's final result.
-                        return UpdatePhoneNumber(customer.customerId, phoneUpd);
+                        return UpdatePhoneNumber(customer.customerId, phone);
 
                     }
                 }
@@ -1288,15 +1287,15 @@ namespace recapweb.Models
 
                 var status = -1;
 
-                // Role 5 marks the customer with status 2, and roles 6 and 7 with status 0. Any
-                // other role is written as status -1. Only status 0 sends the notices below.
+                // Base marks the customer with status 2, and Certificate and Official with status
+                // 0. Any other role is written as status -1. Only status 0 sends the notices below.
                 switch (customer.Data.roleId)
                 {
-                    case 5:
+                    case (ulong)CustomerRoleId.Base:
                         status = 2;
                         break;
-                    case 6:
-                    case 7:
+                    case (ulong)CustomerRoleId.Certificate:
+                    case (ulong)CustomerRoleId.Official:
                         status = 0;
                         break;
                     default:
@@ -1442,9 +1441,8 @@ namespace recapweb.Models
                 {
                     if (reader.Read())
                     {
-                        // Role 8 is the admin role. An unknown account, or any failure, yields
-                        // false.
-                        if (Convert.ToUInt64(reader["roleId"]) == 8)
+                        // An unknown account, or any failure, yields false.
+                        if (Convert.ToUInt64(reader["roleId"]) == (ulong)CustomerRoleId.Admin)
                         {
                             result = true;
                         }
@@ -1545,7 +1543,7 @@ namespace recapweb.Models
                 var param = new List<MySqlParameter>();
                 param.Add(new MySqlParameter("@customerId", customerId));
 
-                using (var reader = GetDataFor(query.ToString(), param.ToArray()))
+                using (var reader = GetDataFor(query, param.ToArray()))
                 {
                     while (reader.Read())
                     {
@@ -1572,7 +1570,7 @@ namespace recapweb.Models
                 param.Add(new MySqlParameter("@customerId", customerId));
                 param.Add(new MySqlParameter("@followedCustomerId", followedCustomerId));
 
-                return ExecuteCommand(query.ToString(), param.ToArray());
+                return ExecuteCommand(query, param.ToArray());
             }
             catch (Exception e)
             {
@@ -1592,7 +1590,7 @@ namespace recapweb.Models
                 param.Add(new MySqlParameter("@customerId", customerId));
                 param.Add(new MySqlParameter("@imageProfilo", coverName));
 
-                if ((ResultCode)ExecuteCommand(query, param.ToArray()) != ResultCode.Success)
+                if (ExecuteCommand(query, param.ToArray()) != ResultCode.Success)
                 {
                     //non è riuscito ad inserire il record, stop inserimento
                     ConnectionStringManager.Commit(false);
@@ -1636,12 +1634,10 @@ namespace recapweb.Models
             }
             // The list is already complete at this point. Errors yield an empty list, not an error
             // code.
-            List<SportCategories> res = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return res_list;
             });
-
-            return res;
         }
         public Output<List<SportCategories>> GetListSportCategoriesById(ulong customerId)
         {
@@ -1860,8 +1856,7 @@ namespace recapweb.Models
                     customer.Recaps = recapList.Data.entities;
                     foreach (var recapClips in customer.Recaps) // Clips
                     {
-                        Output<ClipList> clipLists = null;
-                        clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapClips.recapId });
+                        Output<ClipList> clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapClips.recapId });
                         recapClips.Clips = clipLists.Data.entities;
                     }
 
@@ -1870,8 +1865,7 @@ namespace recapweb.Models
                     customer.RecapsLive = recapLiveList.Data.entities;
                     foreach (var recapLivesClips in customer.RecapsLive) // CLips
                     {
-                        Output<ClipList> clipLists = null;
-                        clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapLivesClips.recapId });
+                        Output<ClipList> clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapLivesClips.recapId });
                         recapLivesClips.Clips = clipLists.Data.entities;
                     }
 
@@ -1881,16 +1875,14 @@ namespace recapweb.Models
                     {
                         foreach (var recapClips in hashtag.Recaps)
                         {
-                            Output<ClipList> clipLists = null;
                             // Clips under followed hashtags are loaded with GetVideoFiles = false,
                             // unlike the direct recap lists above.
-                            clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapClips.recapId, GetVideoFiles = false });
+                            Output<ClipList> clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapClips.recapId, GetVideoFiles = false });
                             recapClips.Clips = clipLists.Data.entities;
                         }
                         foreach (var recapLivesClips in hashtag.RecapsLive)
                         {
-                            Output<ClipList> clipLists = null;
-                            clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapLivesClips.recapId, GetVideoFiles = false });
+                            Output<ClipList> clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapLivesClips.recapId, GetVideoFiles = false });
                             recapLivesClips.Clips = clipLists.Data.entities;
                         }
                     }
@@ -1999,16 +1991,14 @@ namespace recapweb.Models
 
                     foreach (var recapClips in hashtag.Recaps) // Clips
                     {
-                        Output<ClipList> clipLists = null;
-                        clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapClips.recapId, GetVideoFiles = false });
+                        Output<ClipList> clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapClips.recapId, GetVideoFiles = false });
                         recapClips.Clips = clipLists.Data.entities;
                     }
 
 
                     foreach (var recapLivesClips in hashtag.RecapsLive) // Clips
                     {
-                        Output<ClipList> clipLists = null;
-                        clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapLivesClips.recapId, GetVideoFiles = false });
+                        Output<ClipList> clipLists = clipEngine.GetListByFilter(new ClipFilter() { recapId = recapLivesClips.recapId, GetVideoFiles = false });
                         recapLivesClips.Clips = clipLists.Data.entities;
                     }
                 }

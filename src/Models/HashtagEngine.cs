@@ -97,13 +97,13 @@ namespace recapweb.Models
 
                 sb.Append(queryString);
 
-                List<MySqlParameter> MySqlParameters = new List<MySqlParameter>();
+                List<MySqlParameter> mySqlParameters = new List<MySqlParameter>();
                 // inData.hashtagId is sent as the key value. Whether the database assigns a new id
                 // depends on what value the caller passes here.
-                MySqlParameters.Add(new MySqlParameter("@hashtagId", inData.hashtagId));
-                MySqlParameters.Add(new MySqlParameter("@hashtagName", inData.hashtagName));
+                mySqlParameters.Add(new MySqlParameter("@hashtagId", inData.hashtagId));
+                mySqlParameters.Add(new MySqlParameter("@hashtagName", inData.hashtagName));
 
-                var result = ExecuteScalar<ulong>(sb.ToString(), MySqlParameters.ToArray());
+                var result = ExecuteScalar<ulong>(sb.ToString(), mySqlParameters.ToArray());
 
                 if (result == 0)
                 {
@@ -130,13 +130,13 @@ namespace recapweb.Models
                     + " AND hashtagId  =  @hashtagId;";
 
 
-                List<MySqlParameter> MySqlParameters = new List<MySqlParameter>();
-                MySqlParameters.Add(new MySqlParameter("@customerId", customerId));
-                MySqlParameters.Add(new MySqlParameter("@hashtagId", hashtagId));
+                List<MySqlParameter> countParameters = new List<MySqlParameter>();
+                countParameters.Add(new MySqlParameter("@customerId", customerId));
+                countParameters.Add(new MySqlParameter("@hashtagId", hashtagId));
 
                 // COUNT(*) is always at least 0, so a positive result means the link already
                 // exists.
-                ulong? result = (ulong?)ExecuteScalar<long?>(query, MySqlParameters.ToArray());
+                ulong? result = (ulong?)ExecuteScalar<long?>(query, countParameters.ToArray());
                 if (result != null && result > 0)
                 {
                     log.Info("associazione gia presente nel Data Base");
@@ -314,7 +314,7 @@ namespace recapweb.Models
                 // ResultCode is overwritten after each stage and checked at once, so a stage's
                 // failure is returned before later stages run. output.Data keeps whatever was
                 // filled in up to that point.
-                output.ResultCode = (ResultCode)outputHashtag.ResultCode;
+                output.ResultCode = outputHashtag.ResultCode;
                 hashtag = outputHashtag.Data;
                 if (output.HasError)
                 {
@@ -328,7 +328,7 @@ namespace recapweb.Models
                 {
                     hashtagsIds = new List<ulong> { hashtag.hashtagId }
                 });
-                output.ResultCode = (ResultCode)outputClip.ResultCode;
+                output.ResultCode = outputClip.ResultCode;
                 if (output.HasError)
                 {
                     return output;
@@ -337,7 +337,7 @@ namespace recapweb.Models
 
                 //get recaps related to hashtagId
                 Output<RecapListInfo> outRecaps = recapEngine.GetRecapListByIdHashtag(hashtag.hashtagId);
-                output.ResultCode = (ResultCode)outRecaps.ResultCode;
+                output.ResultCode = outRecaps.ResultCode;
                 // entities is read before the error check, so Data from GetRecapListByIdHashtag is
                 // dereferenced even when that call has failed.
                 var recaps = outRecaps.Data.entities;
@@ -379,14 +379,14 @@ namespace recapweb.Models
             List<ulong> result = new List<ulong>();
             string query = "SELECT customerId FROM customerhashtag WHERE hashtagId = @hashtagId";
 
-            using (MySqlDataReader hashtagListDataReader = GetDataFor(query.ToString(),
+            using (MySqlDataReader hashtagListDataReader = GetDataFor(query,
                new MySqlParameter("@hashtagId", hashtagId)))
             {
                 while (hashtagListDataReader.Read())
                 {
                     // A customer linked to a hashtag appears once for each customerhashtag row
                     // holding that pair.
-                    result.Add((ulong)hashtagListDataReader.GetUInt64(0));
+                    result.Add(hashtagListDataReader.GetUInt64(0));
                 }
                 hashtagListDataReader.Close();
             }
@@ -407,7 +407,7 @@ namespace recapweb.Models
                 var query = "SELECT * FROM hashtag WHERE hashtagId = @hashtagId";
 
 
-                using (MySqlDataReader resultQueryDataReader = GetDataFor(query.ToString(),
+                using (MySqlDataReader resultQueryDataReader = GetDataFor(query,
                    new MySqlParameter("@hashtagId", hashtagId)))
                 {
                     // Only the first row is read. If there is no row, ResultCode is
@@ -808,16 +808,16 @@ namespace recapweb.Models
                 {
                     while (hashtagListDataReader.Read())
                     {
-                        HashtagInfoClipsFollowed HashtagInfoClipsFollowed = new HashtagInfoClipsFollowed();
+                        HashtagInfoClipsFollowed hashtagInfo = new HashtagInfoClipsFollowed();
                         // Convert.ToUInt32 throws an OverflowException for ids above
                         // uint.MaxValue. The catch block then marks the whole list as a generic
                         // exception.
-                        HashtagInfoClipsFollowed.hashtagId = Convert.ToUInt32(hashtagListDataReader["hashtagId"]);
+                        hashtagInfo.hashtagId = Convert.ToUInt32(hashtagListDataReader["hashtagId"]);
                         // Column 1 is checked for NULL, so this relies on hashtagName being the
                         // second column of hashtag; a NULL name becomes an empty string.
-                        HashtagInfoClipsFollowed.hashtagName = !hashtagListDataReader.IsDBNull(1) ? hashtagListDataReader["hashtagName"].ToString() : "";
+                        hashtagInfo.hashtagName = !hashtagListDataReader.IsDBNull(1) ? hashtagListDataReader["hashtagName"].ToString() : "";
 
-                        hashtagListClipsFollowed.Hashtags.Add(HashtagInfoClipsFollowed);
+                        hashtagListClipsFollowed.Hashtags.Add(hashtagInfo);
                     }
                     hashtagListDataReader.Close();
                 }
@@ -965,34 +965,34 @@ namespace recapweb.Models
         }
 
         /// <summary>
-        /// Maps hashtagId to hashtagName for the hashtags named in fh. On any failure it logs and
+        /// Maps hashtagId to hashtagName for the hashtags named in followedHashtags. On any failure it logs and
         /// returns whatever was read so far, which may be empty or partial.
         /// </summary>
-        public Dictionary<ulong, string> GetHashtagDescriptionByList(List<FollowedHashtag> fh)
+        public Dictionary<ulong, string> GetHashtagDescriptionByList(List<FollowedHashtag> followedHashtags)
         {
             Dictionary<ulong, string> res = new Dictionary<ulong, string>();
             try
             {
                 // An empty list skips the query entirely, since "IN ()" is not valid SQL; the
                 // caller then gets an empty dictionary.
-                if (fh.Any())
+                if (followedHashtags.Any())
                 {
                     var query = new StringBuilder();
                     query.Append("SELECT hashtagId, hashtagName FROM hashtag WHERE hashtagId IN (");
 
                     bool first = true;
 
-                    foreach (var s in fh)
+                    foreach (var followedHashtag in followedHashtags)
                     {
                         if (!first)
                         {
                             query.Append(',');
                         }
                         // Each id is a ulong rendered as digits, so the IN list holds only
-                        // numbers; repeated hashtagIds in fh are harmless because IN returns each
+                        // numbers; repeated hashtagIds in followedHashtags are harmless because IN returns each
                         // matching row once, which also keeps res.Add from meeting a duplicate
                         // key.
-                        query.Append(s.hashtagId.ToString());
+                        query.Append(followedHashtag.hashtagId.ToString());
                         first = false;
 
                     }

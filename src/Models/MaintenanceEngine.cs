@@ -42,7 +42,7 @@ namespace recapweb.Models
  
 
                /// <summary>
-               /// Returns true only when the row write reports NO_ERROR; any exception is logged
+               /// Returns true only when the row write reports Success; any exception is logged
                /// and gives false.
                /// </summary>
                public bool SaveBanner(BannerIn bin)
@@ -65,8 +65,8 @@ namespace recapweb.Models
 
                 // The image is written before the row, so a failed database write still leaves the
                 // saved file on disk.
-                int res = (int)ExecuteCommand(query, parameters.ToArray());
-                if(res != (int)ErrorCode.NO_ERROR)
+                ResultCode res = ExecuteCommand(query, parameters.ToArray());
+                if(res != ResultCode.Success)
                 {
                     log.WarnFormat("MaintenanceEngine::SaveBanner Error saving banner");
                     return false;
@@ -109,11 +109,11 @@ namespace recapweb.Models
                     }
 
                     log.InfoFormat("MaintenanceEngine::GetBanner filepath {0}", file);
-                    string folder = Path.Combine(_hostingEnvironment.ContentRootPath, file);
-                    log.InfoFormat("MaintenanceEngine::GetBanner banner file {0}", folder);
+                    string bannerPath = Path.Combine(_hostingEnvironment.ContentRootPath, file);
+                    log.InfoFormat("MaintenanceEngine::GetBanner banner file {0}", bannerPath);
                     // Set even when no row matched, in which case file is empty and the result is
                     // the bare web path.
-                    bannerIn.bannerImage = recapweb.Helper.ClipHelper.WebPath + file;
+                    bannerIn.bannerImage = ClipHelper.WebPath + file;
 
                 }
 
@@ -143,8 +143,8 @@ namespace recapweb.Models
                 // The row is kept with blank values rather than deleted, so a later save updates
                 // it in place.
                 string query = "UPDATE clipsbanner SET uri = '', filepath = '' WHERE clipId = @clipId";
-                int res = (int)ExecuteCommand(query, new MySqlParameter("@clipId", id));
-                if(res != (int)ErrorCode.NO_ERROR)
+                ResultCode res = ExecuteCommand(query, new MySqlParameter("@clipId", id));
+                if(res != ResultCode.Success)
                 {
                     log.WarnFormat("MaintenanceEngine::error removing banner {0}", id);
                     status.executionStatus = false;
