@@ -47,7 +47,7 @@ namespace recapweb.Controllers
                 IFileHelper fileHelper,
                 IPushNotifications pushNotifications,
                 IOptions<SmtpSettings> smtpSettings,
-                IOptions<Jwt> JwtSettings) : base(logger, hostingEnvironment)
+                IOptions<Jwt> jwtSettings) : base(logger, hostingEnvironment)
         {
             _connectionStrings = connectionStrings.Value;
             _configurationSettings = configurationSettings.Value;
@@ -57,7 +57,7 @@ namespace recapweb.Controllers
 
             _pushNotifications = pushNotifications;
             _smtpSettings = smtpSettings.Value;
-            _jwtSettings = JwtSettings.Value;
+            _jwtSettings = jwtSettings.Value;
 
         }
 
@@ -105,7 +105,7 @@ namespace recapweb.Controllers
 
                     Customer customer = getCustomer.Data;
 
-                    if (customer.status == (int)CustomerStatus.deleted)
+                    if (customer.status == (int)CustomerStatus.delete)
                     {
                         log.InfoFormat("AuthenticationController::GetCustomerId account deleted: {0}", cpm.mail);
                         result.ss.executionStatus = false;
@@ -152,10 +152,10 @@ namespace recapweb.Controllers
             }
             catch (Exception e)
             {
-                outLoginData result1 = new outLoginData();
+                outLoginData errorResult = new outLoginData();
                 log.ErrorFormat("AuthenticationController::GetCustomerId failed. Rc: {0} - {1}", e.HResult, e.Message);
-                result1.ss.SetGenericException();
-                return result1;
+                errorResult.ss.SetGenericException();
+                return errorResult;
             }
 
 
@@ -168,7 +168,6 @@ namespace recapweb.Controllers
         {
 
             outLoginData result = new outLoginData();
-            string hostname = Request.Host.Host;
 
             try
             {
@@ -210,10 +209,10 @@ namespace recapweb.Controllers
                         Customer customer = getCustomer.Data;
                         bool restoreDeleted = false;
 
-                        if (customer.status == (int)CustomerStatus.deleted)
+                        if (customer.status == (int)CustomerStatus.delete)
                         {
 
-                            if (customer.roleId == 5)
+                            if (customer.roleId == (ulong)CustomerRoleId.Base)
                             {
 
                                 DateTime adesso = DateTime.UtcNow.Date;
@@ -334,10 +333,10 @@ namespace recapweb.Controllers
             }
             catch (Exception e)
             {
-                outLoginData result1 = new outLoginData();
+                outLoginData errorResult = new outLoginData();
                 log.ErrorFormat("AuthenticationController::DoLogin failed. Rc: {0} - {1}", e.HResult, e.Message);
-                result1.ss.SetGenericException();
-                return Ok(result1);
+                errorResult.ss.SetGenericException();
+                return Ok(errorResult);
             }
         }
 

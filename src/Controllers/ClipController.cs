@@ -50,8 +50,8 @@ namespace recapweb.Controllers
         [Route("/api/clip/create")]
         public ServiceStatus Create(inCreationalClip inCreationalClip)
         {
-            ulong res;
-            ResultCode rsc = ResultCode.Success;
+            ulong clipId;
+            ResultCode rc = ResultCode.Success;
             return ExecApi(() =>
             {
                 log.InfoFormat("ClipController::Create: clip:{0}", inCreationalClip.clipDescription);
@@ -70,9 +70,9 @@ namespace recapweb.Controllers
                         return ResultCode.OperationFailed;
                     }
                     
-                    res = clipEngine.Create(inCreationalClip,inCreationalClip.isRecapMain);
+                    clipId = clipEngine.Create(inCreationalClip,inCreationalClip.isRecapMain);
 
-                    if (res == 0)
+                    if (clipId == 0)
                     {
                         log.Warn("ClipController::Create: create failed");
                         return ResultCode.RegistrationFailed;
@@ -80,8 +80,8 @@ namespace recapweb.Controllers
 
                     double clipDuration = 0;
 
-                    inCreationalClip.clipId = res;
-                    rsc = clipEngine.SaveClipFiles(inCreationalClip);
+                    inCreationalClip.clipId = clipId;
+                    rc = clipEngine.SaveClipFiles(inCreationalClip);
 
                     var clip = clipEngine.GetClipById(inCreationalClip.clipId, false);
                     log.InfoFormat("ClipController::Create: set data for clip {0}, file {1}", inCreationalClip.clipId, clip.Data.clipFile);
@@ -119,12 +119,12 @@ namespace recapweb.Controllers
 
                     if (clipEngine.CreateRecapVideo(inCreationalClip.recapId,_configurationSettings.TempFolder,_hostingEnvironment.ContentRootPath) == false)
                     {
-                        rsc = ResultCode.StoryCreationFailed;
+                        rc = ResultCode.StoryCreationFailed;
                     }
 
                 }
 
-                return rsc;
+                return rc;
             }, "ClipController.Create");
         }
 
@@ -181,17 +181,17 @@ namespace recapweb.Controllers
                 {
                     log.InfoFormat("ClipController::GetClips filter: account:{0}", clipFilter.customerId);
 
-                    var R = clipEngine.GetListByFilter(clipFilter);
+                    var clipList = clipEngine.GetListByFilter(clipFilter);
 
-                    if(R.HasError)
+                    if(clipList.HasError)
                     {
-                        R.Data.ss.SetOperationFailed();
-                        return R.Data;
+                        clipList.Data.ss.SetOperationFailed();
+                        return clipList.Data;
                     }
                     else
                     {
-                        R.Data.ss.SetSuccess();
-                        return R.Data;
+                        clipList.Data.ss.SetSuccess();
+                        return clipList.Data;
                     }
                     
                 }
@@ -224,8 +224,8 @@ namespace recapweb.Controllers
                 {
 
                 
-                    var R = clipEngine.GetClipData(id, recapid);
-                    if(R.HasError)
+                    var clipData = clipEngine.GetClipData(id, recapid);
+                    if(clipData.HasError)
                     {
                         
                         var queryNullRes = new ClipInfo();
@@ -235,9 +235,9 @@ namespace recapweb.Controllers
                     }
                     else
                     {
-                        R.Data.Model.customerIdOwner = clipEngine.GetClipOwner(R.Data.Model);
-                        R.Data.ss.SetSuccess();
-                        return R.Data;
+                        clipData.Data.Model.customerIdOwner = clipEngine.GetClipOwner(clipData.Data.Model);
+                        clipData.Data.ss.SetSuccess();
+                        return clipData.Data;
                     }
                 }
 
@@ -268,8 +268,8 @@ namespace recapweb.Controllers
                     log.InfoFormat("ClipController::GetFollowedClipList filter: customerId:{0}", customerId);
 
 
-                    var R = clipEngine.GetClipFollowed(customerId);
-                    if (R.HasError)
+                    var clipList = clipEngine.GetClipFollowed(customerId);
+                    if (clipList.HasError)
                     {
                         var queryNullRes = new ClipList();
                         queryNullRes.ss.SetOperationFailed();
@@ -277,8 +277,8 @@ namespace recapweb.Controllers
                     }
                     else
                     {
-                        R.Data.ss.SetSuccess();
-                        return R.Data;
+                        clipList.Data.ss.SetSuccess();
+                        return clipList.Data;
                     }
 
 
@@ -313,8 +313,8 @@ namespace recapweb.Controllers
 
 
 
-                    var R = clipEngine.GetClipFavorite(customerId);
-                    if (R.HasError)
+                    var clipList = clipEngine.GetClipFavorite(customerId);
+                    if (clipList.HasError)
                     {
                         var queryNullRes = new ClipList();
                         queryNullRes.ss.SetOperationFailed();
@@ -322,8 +322,8 @@ namespace recapweb.Controllers
                     }
                     else
                     {
-                        R.Data.ss.SetSuccess();
-                        return R.Data;
+                        clipList.Data.ss.SetSuccess();
+                        return clipList.Data;
                     }
 
 
@@ -351,18 +351,18 @@ namespace recapweb.Controllers
         {
             return ExecApi(() =>
             {
-                string rName = input.clipId.ToString();
-                string clipName = _fileHelper.SaveVideo(input.clipString, "RecapClipFile", rName);
+                string fileName = input.clipId.ToString();
+                string clipName = _fileHelper.SaveVideo(input.clipString, "RecapClipFile", fileName);
 
                 if (string.IsNullOrWhiteSpace(clipName)) { return ResultCode.GenericException; }
 
-                double ClipDuration = 0;
+                double clipDuration = 0;
 
-                FfmpegHelper.ResizeVideoFfmpeg(_hostingEnvironment.ContentRootPath, clipName, log, ref ClipDuration);
+                FfmpegHelper.ResizeVideoFfmpeg(_hostingEnvironment.ContentRootPath, clipName, log, ref clipDuration);
 
-                using (IClipEngine eventEngine = GetClipEngine())
+                using (IClipEngine clipEngine = GetClipEngine())
                 {
-                    if (eventEngine.UpdateClip(input.clipId, clipName) != ResultCode.Success) { return ResultCode.GenericException; }
+                    if (clipEngine.UpdateClip(input.clipId, clipName) != ResultCode.Success) { return ResultCode.GenericException; }
                     using (IRecapEngine recapEngine = new RecapEngine(_connectionStrings.DefaultConnection, log, _connectionStringManager, _fileHelper, _pushNotifications, _smtpSettings,_configurationSettings, _hostingEnvironment))
                     {
                         return recapEngine.NotifyJaldeTroPublished(new inNotifyJaldeTro { recapId = input.recapId });
@@ -383,22 +383,19 @@ namespace recapweb.Controllers
 
                 log.Info("Start UploadClipPreview");
                 
-                string rName;
-                string clipPreviewImgName;
+                string fileName = input.clipId.ToString();
+                string clipPreviewImgName = String.Format("{0}-ClipPreviewImg",fileName);
 
-                rName = input.clipId.ToString();
-                clipPreviewImgName = String.Format("{0}-ClipPreviewImg",rName);
-
-                string ClipPreviewName = _fileHelper.SaveImage(input.clipString, "RecapClipFile", clipPreviewImgName);
+                string clipPreviewName = _fileHelper.SaveImage(input.clipString, "RecapClipFile", clipPreviewImgName);
 
                
-                if (!String.IsNullOrWhiteSpace(ClipPreviewName))
+                if (!String.IsNullOrWhiteSpace(clipPreviewName))
                 {
-                    FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, ClipPreviewName, log);
+                    FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, clipPreviewName, log);
 
                     using (ClipEngine clipEngine = GetClipEngine())
                     {
-                        return clipEngine.UpdateClipPreviewImg(input.clipId, ClipPreviewName);
+                        return clipEngine.UpdateClipPreviewImg(input.clipId, clipPreviewName);
                     }
                 }
                 else
@@ -490,24 +487,24 @@ namespace recapweb.Controllers
         [Route("/api/clip/mergeClip")]
         public ServiceStatus MergeClip(inMergeClip inMergeClip)
         {
-            ServiceStatus s = new ServiceStatus();
+            ServiceStatus ss = new ServiceStatus();
             
             using (ClipEngine clipEngine = GetClipEngine())
             {
 
                 if (clipEngine.CreateMergedClip(inMergeClip, _hostingEnvironment.ContentRootPath) != ResultCode.Success)
                 {
-                    s.executionStatus = false;
-                    return s;
+                    ss.executionStatus = false;
+                    return ss;
                 }
 
                 if (clipEngine.CreateRecapVideo(inMergeClip.recapId, _configurationSettings.TempFolder, _hostingEnvironment.ContentRootPath) == false)
                 {
-                    s.executionStatus = false;
-                    s.errorCode = 22;
+                    ss.executionStatus = false;
+                    ss.errorCode = (int)ResultCode.StoryCreationFailed;
                 }
 
-                return s;
+                return ss;
             }
         }
 
@@ -534,14 +531,14 @@ namespace recapweb.Controllers
                     {
                         log.InfoFormat("ClipController::ClipsSort failed to sort recapid {0}", ics.recapId);
                         res.executionStatus = false;
-                        res.errorCode = 21;
+                        res.errorCode = (int)ResultCode.SortFailed;
                         return res;
                     }
 
                     if (ce.CreateRecapVideo(ics.recapId, _configurationSettings.TempFolder, _hostingEnvironment.ContentRootPath) == false)
                     {
                         res.executionStatus = false;
-                        res.errorCode = 22;
+                        res.errorCode = (int)ResultCode.StoryCreationFailed;
                     }
 
                     return res;
@@ -552,7 +549,7 @@ namespace recapweb.Controllers
             {
                 log.ErrorFormat("ClipController::ClipsSort. Generic Exception: {0} - {1}", e.HResult, e.Message);
                 res.executionStatus = false;
-                res.errorCode = 19;
+                res.errorCode = (int)ResultCode.GenericException;
                 return res;
             }
         }

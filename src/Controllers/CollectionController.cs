@@ -34,7 +34,7 @@ namespace recapweb.Controllers {
         /// <summary>
         /// Constructor
         /// </summary>
-        public CollectionController(IOptions<ConnectionStrings> connectionStrings, IOptions<ConfigurationSettings> configurationSettings, ILoggerManager logger, IHostingEnvironment hostingEnvironment, IConnectionStringManager connectionStringManager, IFileHelper fileHelper, IPushNotifications pushNotifications, IOptions<SmtpSettings> smtpSettings, IOptions<Jwt> JwtSettings) : base(logger, hostingEnvironment)
+        public CollectionController(IOptions<ConnectionStrings> connectionStrings, IOptions<ConfigurationSettings> configurationSettings, ILoggerManager logger, IHostingEnvironment hostingEnvironment, IConnectionStringManager connectionStringManager, IFileHelper fileHelper, IPushNotifications pushNotifications, IOptions<SmtpSettings> smtpSettings, IOptions<Jwt> jwtSettings) : base(logger, hostingEnvironment)
         {
             _connectionStrings = connectionStrings.Value;
             _configurationSettings = configurationSettings.Value;
@@ -43,7 +43,7 @@ namespace recapweb.Controllers {
             _fileHelper = fileHelper;
             _pushNotifications = pushNotifications;
             _smtpSettings = smtpSettings.Value;
-            _jwtSettings = JwtSettings.Value;
+            _jwtSettings = jwtSettings.Value;
         }
 
         /// <summary>
@@ -78,10 +78,10 @@ namespace recapweb.Controllers {
                         collectionEngine.SaveCollectionFile(input);
                         
                         // Create the thumbnail
-                        Collection c = collectionEngine.GetCollectionsById(input.Id).Data.Model!;
-                        if (c != null && !string.IsNullOrEmpty(c.Cover))
+                        Collection collection = collectionEngine.GetCollectionsById(input.Id).Data.Model;
+                        if (collection != null && !string.IsNullOrEmpty(collection.Cover))
                         {
-                            FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, c.Cover.Replace(ClipHelper.WebPath, ""), log);
+                            FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, collection.Cover.Replace(ClipHelper.WebPath, ""), log);
                         }
                     }
                 }
@@ -109,32 +109,32 @@ namespace recapweb.Controllers {
             {
                 // Check if the collection belongs to the customerInfo
                 ResultCode rc = collectionEngine.IsErrorCollectionCrud(input.CustomerId, input.Id, input.RecapIds, null);
-                if (rc == ResultCode.V2_NoError && !IsTokenCustomer(input.CustomerId))
+                if (rc == ResultCode.Success && !IsTokenCustomer(input.CustomerId))
                 {
                     rc = ResultCode.ActionNotAllowed;
                 }
 
-                if (rc == ResultCode.V2_NoError)
+                if (rc == ResultCode.Success)
                 {
                     if (!string.IsNullOrEmpty(input.Title))
                     {
                         rc = collectionEngine.Update(input);
                     }
 
-                    if (rc == ResultCode.V2_NoError && !string.IsNullOrEmpty(input.Cover))
+                    if (rc == ResultCode.Success && !string.IsNullOrEmpty(input.Cover))
                     {
                         rc = collectionEngine.SaveCollectionFile(input);
 
                         // Create the thumbnail
-                        var c = collectionEngine.GetCollectionsById(input.Id).Data.Model!;
-                        if (c != null && !string.IsNullOrEmpty(c.Cover))
+                        var collection = collectionEngine.GetCollectionsById(input.Id).Data.Model;
+                        if (collection != null && !string.IsNullOrEmpty(collection.Cover))
                         {
-                            FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, c.Cover.Replace(ClipHelper.WebPath, ""), log);
+                            FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, collection.Cover.Replace(ClipHelper.WebPath, ""), log);
                         }
                     }
                 }
 
-                if (rc != ResultCode.V2_NoError)
+                if (rc != ResultCode.Success)
                 {
                     ss.SetServiceStatus(false, rc);
                 }
@@ -155,7 +155,7 @@ namespace recapweb.Controllers {
             using (CollectionEngine collectionEngine = GetCollectionEngine())
             {
                 ResultCode rc = collectionEngine.Delete(input);
-                if (rc != ResultCode.V2_NoError)
+                if (rc != ResultCode.Success)
                 {
                     ss.SetServiceStatus(false, rc);
                 }
@@ -275,7 +275,7 @@ namespace recapweb.Controllers {
             using (CollectionEngine collectionEngine = GetCollectionEngine())
             {
                 ResultCode rc = collectionEngine.AddRecapToCollection(input);
-                if (rc != ResultCode.V2_NoError)
+                if (rc != ResultCode.Success)
                     ss.SetServiceStatus(false, rc);
             }
 
@@ -295,7 +295,7 @@ namespace recapweb.Controllers {
             using (CollectionEngine collectionEngine = GetCollectionEngine())
             {
                 ResultCode rc = collectionEngine.DeleteRecapToCollection(input);
-                if (rc != ResultCode.V2_NoError)
+                if (rc != ResultCode.Success)
                     ss.SetServiceStatus(false, rc);
             }
 
@@ -319,12 +319,12 @@ namespace recapweb.Controllers {
 
                 using CollectionEngine collectionEngine = GetCollectionEngine();
 
-                ResultCode errorCode = collectionEngine.SortCollections(ics.customerId, ics.collectionSort);
-                if (errorCode != ResultCode.V2_NoError)
+                ResultCode rc = collectionEngine.SortCollections(ics.customerId, ics.collectionSort);
+                if (rc != ResultCode.Success)
                 {
                     log.InfoFormat("CollectionController::CollectionSort failed to sort customerId {0}", ics.customerId);
                     ss.executionStatus = false;
-                    ss.errorCode = 21;
+                    ss.errorCode = (int)ResultCode.SortFailed;
 
                     return ss;
                 }
@@ -335,7 +335,7 @@ namespace recapweb.Controllers {
             {
                 log.ErrorFormat("CollectionController::CollectionSort. Generic Exception: {0} - {1}", ex.HResult, ex.Message);
                 ss.executionStatus = false;
-                ss.errorCode = 19;
+                ss.errorCode = (int)ResultCode.GenericException;
                 return ss;
             }
         }

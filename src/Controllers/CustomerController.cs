@@ -140,7 +140,7 @@ namespace recapweb.Controllers
             using (CustomerEngine ce = GetCustomerEngine())
             {
                 var rc = ce.UpdateCustomerData(customer);
-                if (rc == ResultCode.OK)
+                if (rc == ResultCode.Success)
                     serviceStatus.SetSuccess();
                 else
                     serviceStatus.SetKoAction(rc);
@@ -152,7 +152,7 @@ namespace recapweb.Controllers
         [HttpGet("/api/customer/delete/{id}")]
         public ServiceStatus DeleteCustomer(ulong id)
         {
-            var result = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::DeleteCustomer: customer:{0}", id);
                 using (CustomerEngine ce = GetCustomerEngine())
@@ -160,13 +160,12 @@ namespace recapweb.Controllers
                     return ce.UpdateStatusDeletedCustomer(id);
                 }
             }, "CustomerController.DeleteCustomer");
-            return result;
         }
 
         [HttpGet("/api/customer/delete/address/{id}/{addr}")]
         public ServiceStatus DeleteAddress(ulong id, ulong addr)
         {
-            var result = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::DeleteAddress: customer:{0}, addr: {1}", id, addr);
                 using (CustomerEngine ce = GetCustomerEngine())
@@ -174,13 +173,12 @@ namespace recapweb.Controllers
                     return ce.DeleteAddress(id, addr);
                 }
             }, "CustomerController.DeleteAddress");
-            return result;
         }
 
         [HttpGet("/api/customer/delete/mail/{id}/{mail}")]
         public ServiceStatus DeleteMail(ulong id, ulong mail)
         {
-            var result = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::DeleteMail: customer:{0}, mail: {1}", id, mail);
                 using (CustomerEngine ce = GetCustomerEngine())
@@ -188,13 +186,12 @@ namespace recapweb.Controllers
                     return ce.DeleteMail(id, mail);
                 }
             }, "CustomerController.DeleteMail");
-            return result;
         }
 
         [HttpGet("/api/customer/delete/phone/{id}/{phone}")]
         public ServiceStatus DeletePhone(ulong id, ulong phone)
         {
-            var result = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::DeletePhone: customer:{0}, phone: {1}", id, phone);
                 using (CustomerEngine ce = GetCustomerEngine())
@@ -202,7 +199,6 @@ namespace recapweb.Controllers
                     return ce.DeletePhone(id, phone);
                 }
             }, "CustomerController.DeletePhone");
-            return result;
         }
 
         /// <summary>
@@ -222,8 +218,8 @@ namespace recapweb.Controllers
                     if (!_configurationSettings.DisableSMID)
                     {
                         string smartToken = HttpContext.Request.Headers["EX-RECAP-COOKIE"].ToString();
-                        string tmp = SmidEncoder.Decrypt(smartToken);
-                        var userInfo = tmp.Substring(tmp.IndexOf("user=") + 5);
+                        string decryptedCookie = SmidEncoder.Decrypt(smartToken);
+                        var userInfo = decryptedCookie.Substring(decryptedCookie.IndexOf("user=") + 5);
 
                         if (!ce.IsAdmin(userInfo))
                         {
@@ -233,9 +229,9 @@ namespace recapweb.Controllers
                     }
 
                     string password = PasswordGenerator.Generate();
-                    var res = ce.ResetPassword(id, password);
+                    var resultCode = ce.ResetPassword(id, password);
 
-                    if (res != ResultCode.OK)
+                    if (resultCode != ResultCode.Success)
                     {
                         serviceStatus.SetKoAction(ResultCode.PasswordResetFailed);
                         return serviceStatus;
@@ -288,8 +284,8 @@ namespace recapweb.Controllers
                     if (!_configurationSettings.DisableSMID)
                     {
                         string smartToken = HttpContext.Request.Headers["EX-RECAP-COOKIE"].ToString();
-                        string tmp = SmidEncoder.Decrypt(smartToken);
-                        var userInfo = tmp.Substring(tmp.IndexOf("user=") + 5);
+                        string decryptedCookie = SmidEncoder.Decrypt(smartToken);
+                        var userInfo = decryptedCookie.Substring(decryptedCookie.IndexOf("user=") + 5);
 
                         if (!ce.IsAdmin(userInfo))
                         {
@@ -301,7 +297,7 @@ namespace recapweb.Controllers
                     string password = PasswordGenerator.Generate();
                     ResultCode resultCode = ce.ResetPassword(cpm.mail, password);
 
-                    if (resultCode != ResultCode.OK)
+                    if (resultCode != ResultCode.Success)
                     {
                         serviceStatus.SetKoAction(ResultCode.PasswordResetFailed);
                         return serviceStatus;
@@ -417,7 +413,7 @@ namespace recapweb.Controllers
         [HttpPost("/api/recap/uploadimageprofilo")]
         public ServiceStatus UploadImageProfilo(inImageProfilo input)
         {
-            var result = ExecApi(() =>
+            return ExecApi(() =>
             {
                 if (input == null)
                 {
@@ -432,13 +428,13 @@ namespace recapweb.Controllers
                     throw new ArgumentNullException(nameof(input.imgString64Base));
                 }
 
-                var continueRecapFileName = input.customerId.ToString();
+                var fileName = input.customerId.ToString();
 
-                string messageSaveImage =
-                    _fileHelper.SaveImage(input.imgString64Base, "CustomerFileImg", continueRecapFileName);
-                if (!string.IsNullOrWhiteSpace(messageSaveImage))
+                string imageFile =
+                    _fileHelper.SaveImage(input.imgString64Base, "CustomerFileImg", fileName);
+                if (!string.IsNullOrWhiteSpace(imageFile))
                 {
-                    FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, messageSaveImage, log);
+                    FfmpegHelper.ResizeImageFfmpeg(_hostingEnvironment.ContentRootPath, imageFile, log);
                 }
                 else
                 {
@@ -447,10 +443,9 @@ namespace recapweb.Controllers
 
                 using (CustomerEngine ce = GetCustomerEngine())
                 {
-                    return ce.UpdateImageProfilo(input.customerId, messageSaveImage);
+                    return ce.UpdateImageProfilo(input.customerId, imageFile);
                 }
             }, "CustomerController.UploadImageProfilo");
-            return result;
         }
 
         [ActionName("GetSportCategories")]
@@ -503,7 +498,7 @@ namespace recapweb.Controllers
         [HttpPost("/api/customer/subscribeSportCategories")]
         public ServiceStatus SubscribeSportCategories(CustomerSubscribeSportCategoriesIn customerSubscribeSportCategoriesIn)
         {
-            ServiceStatus serviceStatus = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::SubscribeSportCategories: customer:{0}, category:{1}", customerSubscribeSportCategoriesIn.customerId, 
                                                                                                          customerSubscribeSportCategoriesIn.categoryId);
@@ -512,13 +507,12 @@ namespace recapweb.Controllers
                     return ce.Subscribe(customerSubscribeSportCategoriesIn.customerId, customerSubscribeSportCategoriesIn.categoryId);
                 }
             }, "CustomerController.SubscribeSportCategories");
-            return serviceStatus;
         }
 
         [HttpPost("/api/customer/unsubscribeSportCategories")]
         public ServiceStatus UnsubscribeSportCategories(CustomerSubscribeSportCategoriesIn customerSubscribeSportCategoriesIn)
         {
-            ServiceStatus serviceStatus = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::UnSubscribeSportCategories: customer:{0}, category:{1}", customerSubscribeSportCategoriesIn.customerId, 
                                                                                                            customerSubscribeSportCategoriesIn.categoryId);
@@ -527,13 +521,12 @@ namespace recapweb.Controllers
                     return ce.UnSubscribe(customerSubscribeSportCategoriesIn.customerId, customerSubscribeSportCategoriesIn.categoryId);
                 }
             }, "CustomerController.UnSubscribeSportCategories");
-            return serviceStatus;
         }
 
         [HttpPost("/api/customer/subscribeCustomer")]
         public ServiceStatus SubscribeCustomer(CustomerSubscribeIn customerSubscribeIn)
         {
-            ServiceStatus serviceStatus = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::SubscribeCustomer: customer:{0}, followedCustomerId:{1}", customerSubscribeIn.customerId, 
                                                                                                          customerSubscribeIn.followedCustomerId);
@@ -542,13 +535,12 @@ namespace recapweb.Controllers
                     return ce.SubscribeCustomer(customerSubscribeIn.customerId, customerSubscribeIn.followedCustomerId);
                 }
             }, "CustomerController.SubscribeCustomer");
-            return serviceStatus;
         }
 
         [HttpPost("/api/customer/unsubscribeCustomer")]
         public ServiceStatus UnsubscribeCustomer(CustomerSubscribeIn customerSubscribeIn)
         {
-            ServiceStatus serviceStatus = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::UnsubscribeCustomer: customer:{0}, followedCustomer:{1}", customerSubscribeIn.customerId, 
                                                                                                            customerSubscribeIn.followedCustomerId);
@@ -557,7 +549,6 @@ namespace recapweb.Controllers
                     return ce.UnSubscribeCustomer(customerSubscribeIn.customerId, customerSubscribeIn.followedCustomerId);
                 }
             }, "CustomerController.UnSubscribeCustomer");
-            return serviceStatus;
         }
 
         [HttpGet("/api/listCustomersFollowed/{customerId}")]
@@ -631,10 +622,10 @@ namespace recapweb.Controllers
             }
             catch (Exception ex)
             {
-                Output<CustomerListClipsFollowed> output1 = new Output<CustomerListClipsFollowed>();
+                Output<CustomerListClipsFollowed> errorOutput = new Output<CustomerListClipsFollowed>();
                 log.ErrorFormat("CustomerController::GetListCustomerFollowed failed customer:{0}. Rc: {1} - {2}", customerId, ex.HResult, ex.Message);
-                output1.Data.ss.SetGenericException();
-                return output1;
+                errorOutput.Data.ss.SetGenericException();
+                return errorOutput;
             }
         }
 
@@ -691,10 +682,10 @@ namespace recapweb.Controllers
             }
             catch (Exception ex)
             {
-                Output<HashtagListClipsFollowed> output1 = new Output<HashtagListClipsFollowed>();
+                Output<HashtagListClipsFollowed> errorOutput = new Output<HashtagListClipsFollowed>();
                 log.ErrorFormat("HashtagController::GetListActivityHashtagsFollowed failed. Rc: {0} - {1}", ex.HResult, ex.Message);
-                output1.Data.ss.SetGenericException();
-                return output1;
+                errorOutput.Data.ss.SetGenericException();
+                return errorOutput;
             }
 
             log.InfoFormat("HashtagController::GetListActivityHashtagsFollowed: END customerId:{0}", customerId);
@@ -703,7 +694,7 @@ namespace recapweb.Controllers
         [HttpPost("/api/customer/likeClip")]
         public ServiceStatus LikeClip(CustomerLikeClipIn customerLikeClipIn)
         {
-            ServiceStatus serviceStatus = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::LikeClip: customer:{0}, recap:{1}", customerLikeClipIn.customerId, customerLikeClipIn.clipId);
                 using (CustomerEngine ce = GetCustomerEngine())
@@ -711,13 +702,12 @@ namespace recapweb.Controllers
                     return ce.LikeClip(customerLikeClipIn);
                 }
             }, "CustomerController.LikeClip");
-            return serviceStatus;
         }
 
         [HttpPost("/api/customer/unLikeClip")]
         public ServiceStatus UnLikeClip(CustomerLikeClipIn customerLikeClipIn)
         {
-            ServiceStatus serviceStatus = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::UnLikeClip: customer:{0}, recap:{1}", customerLikeClipIn.customerId, customerLikeClipIn.clipId);
                 using (CustomerEngine ce = GetCustomerEngine())
@@ -725,7 +715,6 @@ namespace recapweb.Controllers
                     return ce.UnLikeClip(customerLikeClipIn);
                 }
             }, "CustomerController.UnLikeClip");
-            return serviceStatus;
         }
 
         [AllowAnonymous]
@@ -751,10 +740,10 @@ namespace recapweb.Controllers
                 }
                 catch (Exception ex)
                 {
-                    CustomerList c = new CustomerList();
+                    CustomerList cl = new CustomerList();
                     log.ErrorFormat("CustomerController::GetRandomListCustomers failed. Rc: {0} - {1}", ex.HResult, ex.Message);
-                    c.ss.SetGenericException();
-                    return c;
+                    cl.ss.SetGenericException();
+                    return cl;
                 }
             }
         }
@@ -775,8 +764,7 @@ namespace recapweb.Controllers
 
                 string duration = FfmpegHelper.GetDuration(_hostingEnvironment.ContentRootPath, VideoPath);
 
-                string result = duration.TrimEnd('\r', '\n');
-                return result;
+                return duration.TrimEnd('\r', '\n');
             }
             catch (Exception ex)
             {
@@ -838,14 +826,13 @@ namespace recapweb.Controllers
         [HttpPost("/api/customer/refreshToken")]
         public ServiceStatus RefreshToken(inRefreshToken refreshToken)
         {
-            ServiceStatus serviceStatus = ExecApi(() =>
+            return ExecApi(() =>
             {
                 using (CustomerEngine ce = GetCustomerEngine())
                 {
                     return ce.UpdateCustomerToken(refreshToken);
                 }
             }, "CustomerController.RefreshToken");
-            return serviceStatus;
         }
 
         private CustomerEngine GetCustomerEngine()
@@ -872,7 +859,7 @@ namespace recapweb.Controllers
                 using (CustomerEngine ce = GetCustomerEngine())
                 {
                     var rc = ce.SetCustomerStatus(customerId, statusid);
-                    if (rc != ResultCode.OK)
+                    if (rc != ResultCode.Success)
                     {
                         log.InfoFormat("CustomerController::SetCustomerStatus customerId:{0} set status failed.", customerId);
                         serviceStatus.executionStatus = false;
@@ -883,12 +870,7 @@ namespace recapweb.Controllers
             catch (Exception ex)
             {
                 log.ErrorFormat("CustomerController::SetCustomerStatus generic exception. HR {0}-{1}", ex.HResult, ex.Message);
-                ServiceStatus errStatus = new ServiceStatus();
-                {
-                    errStatus.executionStatus = false;
-                }
-
-                return errStatus;
+                return new ServiceStatus { executionStatus = false };
             }
         }
 
@@ -896,7 +878,7 @@ namespace recapweb.Controllers
         [HttpPost("/api/customer/createSportCategories")]
         public ServiceStatus CreateSportCategories(SportCategories  sportCategories)
         {
-            ServiceStatus serviceStatus = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::SubscribeSportCategories: sportCategories.categoryDescription:{0}", sportCategories.categoryDescription);
                 using (CustomerEngine ce = GetCustomerEngine())
@@ -904,13 +886,12 @@ namespace recapweb.Controllers
                     return  ce.CreateSportCategories(sportCategories.categoryDescription);
                 }
             }, "CustomerController.SubscribeSportCategories");
-            return serviceStatus;
         }
 
         [HttpGet("/api/customer/deleteSportCategory/{id}")]
         public ServiceStatus DeleteSportCategory(ulong id)
         {
-            var result = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::DeleteSportCategory: sportCat:{0}", id);
                 using (CustomerEngine ce = GetCustomerEngine())
@@ -918,13 +899,12 @@ namespace recapweb.Controllers
                     return ce.DeleteSportCategories(id);
                 }
             }, "CustomerController.DeleteCustomer");
-            return result;
         }
 
         [HttpPost("/api/customer/modifycategory")]
         public ServiceStatus UpdateSportCategory(inCategoryUpdate icu)
         {
-            var result = ExecApi(() =>
+            return ExecApi(() =>
             {
                 log.InfoFormat("CustomerController::UpdateSportCategory: sportCat:{0}", icu.id);
                 using (CustomerEngine ce = GetCustomerEngine())
@@ -932,7 +912,6 @@ namespace recapweb.Controllers
                     return ce.ChangeCategoryDescription(icu.id, icu.description);
                 }
             }, "CustomerController.DeleteCustomer");
-            return result;
         }
 
         [HttpPost("/api/customer/password/change")]
@@ -947,28 +926,28 @@ namespace recapweb.Controllers
 
                 using (CustomerEngine ce = GetCustomerEngine())
                 {
-                    Output<recapweb.Models.DataBase.Customer> c = ce.GetCustomer(ccp.account);
-                    if (c.HasError)
+                    Output<Customer> getCustomer = ce.GetCustomer(ccp.account);
+                    if (getCustomer.HasError)
                     {
-                        log.InfoFormat("AuthenticationController::CustomerChangePassword failed: {0}", c.ResultCode);
+                        log.InfoFormat("AuthenticationController::CustomerChangePassword failed: {0}", getCustomer.ResultCode);
                         return StatusCode(StatusCodes.Status500InternalServerError);
                     }
 
-                    if (c.Data.status == (int)CustomerStatus.DeletedCustomer)
+                    if (getCustomer.Data.status == (int)CustomerStatus.delete)
                     {
                         log.InfoFormat("AuthenticationController::CustomerChangePassword account deleted: {0}", ccp.account);
                         return StatusCode(StatusCodes.Status500InternalServerError);
                     }
-                    else if (c.Data.status == 0)
+                    else if (getCustomer.Data.status == (int)CustomerStatus.registered)
                     {
-                        log.InfoFormat("AuthenticationController::CustomerChangePassword account {0} status: {1}", ccp.account, c.Data.status);
+                        log.InfoFormat("AuthenticationController::CustomerChangePassword account {0} status: {1}", ccp.account, getCustomer.Data.status);
                         return StatusCode(StatusCodes.Status500InternalServerError);
                     }
 
                     //use old b64 version for compatibility database
                     string oldpwd = Utilities.GetB64HashString(ccp.oldpwd);
                     var oldpwdToCompare = BitConverter.ToString(Convert.FromBase64String(oldpwd));
-                    var customerOldPwdToCompare = BitConverter.ToString(Convert.FromBase64String(c.Data.passowrd));
+                    var customerOldPwdToCompare = BitConverter.ToString(Convert.FromBase64String(getCustomer.Data.passowrd));
                     if (oldpwdToCompare != customerOldPwdToCompare)
                     {
                         log.InfoFormat("AuthenticationController::CustomerChangePassword account {0} bad password", ccp.account);
@@ -977,7 +956,7 @@ namespace recapweb.Controllers
 
                     //use b64 version for compatibility database
                     string newpwd = Utilities.GetB64HashString(ccp.newpwd);
-                    if (ce.UpdateCustomerPwd(ccp.account, newpwd) != ResultCode.OK)
+                    if (ce.UpdateCustomerPwd(ccp.account, newpwd) != ResultCode.Success)
                     {
                         log.InfoFormat("AuthenticationController::CustomerChangePassword account {0} failed to update password", ccp.account);
                         return StatusCode(StatusCodes.Status500InternalServerError);

@@ -58,8 +58,8 @@ namespace recapweb.Controllers
 
                 using (HashtagEngine hashtagEngine = GetHashtagEngine())
                 {
-                    var resultCode = hashtagEngine.CreateIfNotExist(inCreationalHashtag);
-                    if(resultCode > 0)
+                    var hashtagId = hashtagEngine.CreateIfNotExist(inCreationalHashtag);
+                    if(hashtagId > 0)
                     {
                         return ResultCode.Success;
                     }
@@ -336,10 +336,7 @@ namespace recapweb.Controllers
                 using (HashtagEngine hashtagEngine = GetHashtagEngine())
                 {
 
-                    HashtagListClipsFollowed hashtagList = hashtagEngine.GetHashtagByCustomerId(customerId);
-
-
-                    return hashtagList;
+                    return hashtagEngine.GetHashtagByCustomerId(customerId);
 
                 }
 
@@ -365,10 +362,7 @@ namespace recapweb.Controllers
 				using (HashtagEngine hashtagEngine = GetHashtagEngine())
 				{
 
-					HashtagList hashtagList = hashtagEngine.GetHashtagByRecapId(recapId);
-
-
-					return hashtagList;
+					return hashtagEngine.GetHashtagByRecapId(recapId);
 
 				}
 

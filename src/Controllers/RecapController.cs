@@ -78,7 +78,7 @@ namespace recapweb.Controllers
                             
                         }
                         customerAccount = customer.Data.account;
-                        if (customer.Data.roleId == 5)
+                        if (customer.Data.roleId == (ulong)CustomerRoleId.Base)
                         {
                             log.WarnFormat("RecapController::Create customer {0} is standard, not allowed for live recap", inCreationalRecap.customerId);
                             output.ss.SetBadParameters();
@@ -733,8 +733,7 @@ namespace recapweb.Controllers
 
                 using (var engine = GetRecapEngine())
                 {
-                    var recapIdClose = new List<string>();
-                    return engine.NotifyRecap(input, out recapIdClose);
+                    return engine.NotifyRecap(input, out _);
 
                 }
             }, "RecapController.notifyRecap");
@@ -922,12 +921,12 @@ namespace recapweb.Controllers
 
                 using (var engine = GetRecapEngine())
                 {
-                    var n = new recapweb.Interfaces.inNotifyJaldeTro(); 
-                    n.recapId = input.recapId;
-                    n.title = "Jaldetro";
-                    n.message = "🔴 Il live recap {0} è terminato";
-                    n.isSendLive = true;    
-                    engine.NotifyJaldeTroStarted(n);
+                    var notification = new recapweb.Interfaces.inNotifyJaldeTro(); 
+                    notification.recapId = input.recapId;
+                    notification.title = "Jaldetro";
+                    notification.message = "🔴 Il live recap {0} è terminato";
+                    notification.isSendLive = true;    
+                    engine.NotifyJaldeTroStarted(notification);
                     return recapweb.Interfaces.ResultCode.Success;
                 }
             }, "RecapController.notifyRecap");

@@ -19,8 +19,6 @@ namespace recapweb.Interfaces
         [Display(Name = "Delete")]
         delete = 2,
 
-        deleted = 2,
-        DeletedCustomer = 2,
         /// <summary>
         /// registrato, non ancora confermato
         /// </summary>

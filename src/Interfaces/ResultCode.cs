@@ -131,15 +131,7 @@ namespace recapweb.Interfaces
         /// <summary>
         /// la password non deve contenere spazi
         /// </summary>
-        AccountSpaceCharacter,
-        /// <summary>
-        /// alias di Success
-        /// </summary>
-        OK = Success,
-        /// <summary>
-        /// alias di Success
-        /// </summary>
-        V2_NoError = Success
+        AccountSpaceCharacter
 
 
     }
